@@ -7,7 +7,7 @@ namespace SharePoint.UsageMonitor
 {
     public class SPHelper
     {
-        public static string SetFieldRefs(SPList list,string[] colNames)
+        public static string SetFieldRefs(SPList list,params string[] colNames)
         {
             return SetFieldRefs(list, colNames, false);
         }

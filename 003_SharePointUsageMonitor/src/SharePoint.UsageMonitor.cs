@@ -14,6 +14,7 @@ using Microsoft.SharePoint.ApplicationPages;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
+using WebPart = Microsoft.SharePoint.WebPartPages.WebPart;
 
 namespace SharePoint.UsageMonitor
 {
@@ -384,7 +385,7 @@ namespace SharePoint.UsageMonitor
 
                         // The site URL is XML-escaped so it cannot break the CAML text it is
                         // placed in.
-                        spQuery.Query = string.Concat("<Where><And><And><Geq>", SPHelper.SetFieldRefs(listLog, Constants.FIELD_DATE_LOGGED), "<Value Type=\"DateTime\">", SPHelper.ConvertToSPDateTime(minDate), "</Value></Geq><Leq>", SPHelper.SetFieldRefs(listLog, Constants.FIELD_DATE_LOGGED), "<Value Type=\"DateTime\">", SPHelper.ConvertToSPDateTime(maxDate), "</Value></Leq></And><Eq>", SPHelper.SetFieldRefs(listLog, Constants.FIELD_SITE_URL), "<Value Type=\"Text\">", SecurityElement.Escape(siteUrl), "</Value></Eq></And></Where></Query>");
+                        spQuery.Query = string.Concat("<Where><And><And><Geq>", SPHelper.SetFieldRefs(listLog, Constants.FIELD_DATE_LOGGED), "<Value Type=\"DateTime\">", SPHelper.ConvertToSPDateTime(minDate), "</Value></Geq><Leq>", SPHelper.SetFieldRefs(listLog, Constants.FIELD_DATE_LOGGED), "<Value Type=\"DateTime\">", SPHelper.ConvertToSPDateTime(maxDate), "</Value></Leq></And><Eq>", SPHelper.SetFieldRefs(listLog, Constants.FIELD_SITE_URL), "<Value Type=\"Text\">", SecurityElement.Escape(siteUrl), "</Value></Eq></And></Where>");
                         SPListItemCollection spListItems = listLog.GetItems(spQuery);
 
                         Dictionary<DateTime, double> usageProcessed = new Dictionary<DateTime, double>();

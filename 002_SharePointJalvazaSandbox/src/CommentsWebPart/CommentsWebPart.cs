@@ -95,6 +95,11 @@ namespace SharePoint.Jalvaza.Sandbox.CommentsWebPart
             return new EditorPartCollection(editorParts);
         }
 
+        object IWebEditable.WebBrowsableObject
+        {
+            get { return this; }
+        }
+
         protected override void Render(HtmlTextWriter writer)
         {
             base.Render(writer);

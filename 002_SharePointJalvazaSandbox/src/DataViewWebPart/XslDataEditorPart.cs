@@ -8,7 +8,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using SharePoint.Jalvaza.Sandbox.Core;
-using SharePoint.Jalvaza.Sandbox.Core.Services;
 using SharePoint.Jalvaza.Sandbox.Resources;
 using Label = System.Web.UI.WebControls.Label;
 

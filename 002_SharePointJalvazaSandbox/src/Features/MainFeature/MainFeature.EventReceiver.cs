@@ -130,7 +130,7 @@ namespace SharePoint.Jalvaza.Sandbox.Features.MainFeature
             try
             {
                 LocalizeWebPart(web, "DataViewWebPart.webpart", Resources.Properties.DataViewWebPartTitle, Resources.Properties.DataViewWebPartDescription);
-                LocalizeWebPart(web, "CommentsWebPart.webpart", Resources.Properties.CommentsWebPartTitle, Resources.Properties.CommentsWebPartTitle);
+                LocalizeWebPart(web, "CommentsWebPart.webpart", Resources.Properties.CommentsWebPartTitle, Resources.Properties.CommentsWebPartDesciption);
             }
             catch { }
         }
