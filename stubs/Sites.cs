@@ -190,7 +190,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    /// <summary>The web that the current HTTP request's URL points at: web application by port, site collection and web by path.</summary>
+    /// <summary>The web that the current HTTP request's URL (as requested) points at: web application by port, site collection and web by path.</summary>
     public class SPContext
     {
         public SPSite Site { get; private set; }
@@ -205,10 +205,10 @@ namespace Microsoft.SharePoint
                 SPContext context = http.Items[typeof(SPContext)] as SPContext;
                 if (context == null)
                 {
+                    string url = new Uri(http.Request.Url, http.Request.RawUrl).ToString();
                     try
                     {
-                        SPSite site = SPSite.FindByUrl(http.Request.Url.ToString());
-                        context = new SPContext { Site = site, Web = new SPSite(http.Request.Url.ToString()).OpenWeb() };
+                        context = new SPContext { Site = SPSite.FindByUrl(url), Web = new SPSite(url).OpenWeb() };
                     }
                     catch (FileNotFoundException)
                     {

@@ -58,7 +58,22 @@ namespace System.Web.UI.WebControls.WebParts
                 Personalization[Key(part)] = PersonalizableProperties(part).ToDictionary(p => p.Name, p => p.GetValue(part, null));
         }
 
-        private string Key(WebPart part) { return Page.Request.Path + "|" + part.ID; }
+        private static readonly FieldInfo PartControls = typeof(Part).GetField("controls", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        /// <summary>
+        /// Mono's Part hides Control.Controls behind a collection of its own that is neither rendered nor run:
+        /// moves what a part added there into its real child controls.
+        /// </summary>
+        internal static void Adopt(Part part)
+        {
+            ControlCollection own = (ControlCollection)PartControls.GetValue(part);
+            if (own == null) return;
+            Control[] children = own.Cast<Control>().ToArray();
+            own.Clear();
+            foreach (Control child in children) ((Control)part).Controls.Add(child);
+        }
+
+        private string Key(WebPart part) { return Page.Request.RawUrl.Split('?')[0] + "|" + part.ID; }
 
         private static IEnumerable<PropertyInfo> PersonalizableProperties(WebPart part)
         {
@@ -77,20 +92,27 @@ namespace System.Web.UI.WebControls.WebParts
     }
 
     /// <summary>
-    /// In edit mode, shows each web part's editor parts (IWebEditable.CreateEditorParts); SyncChanges runs before they
-    /// render, and the OK button applies their changes and keeps them.
+    /// In edit mode, shows each web part's editor parts (IWebEditable.CreateEditorParts) and, as a property grid, the
+    /// WebBrowsable properties of its WebBrowsableObject under their display names. SyncChanges runs before they
+    /// render; the OK button calls ApplyChanges, sets the grid's values and keeps the parts' properties.
     /// </summary>
     public class EditorZone : Control, INamingContainer
     {
+        // Mono's EditorPart keeps these in private fields and has no setters for them.
         private static readonly FieldInfo WebPartToEdit = typeof(EditorPart).GetField("webPartToEdit", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo Zone = typeof(EditorPart).GetField("zone", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly MethodInfo EnsureChildControlsMethod = typeof(Control).GetMethod("EnsureChildControls", BindingFlags.NonPublic | BindingFlags.Instance);
         private readonly Dictionary<EditorPart, WebPart> editorParts = new Dictionary<EditorPart, WebPart>();
+        private readonly List<KeyValuePair<PropertyInfo, Control>> grid = new List<KeyValuePair<PropertyInfo, Control>>();
+        private readonly Dictionary<Control, object> gridObjects = new Dictionary<Control, object>();
 
         protected override void OnInit(EventArgs e)
         {
             base.OnInit(e);
             WebPartManager manager = WebPartManager.GetCurrentWebPartManager(Page);
             if (manager.DisplayMode != WebPartManager.EditDisplayMode) return;
-            foreach (WebPart part in manager.WebParts.ToList())
+            List<WebPart> parts = manager.WebParts.ToList();
+            foreach (WebPart part in parts)
             {
                 IWebEditable editable = part as IWebEditable;
                 if (editable == null) continue;
@@ -98,36 +120,81 @@ namespace System.Web.UI.WebControls.WebParts
                 foreach (EditorPart editorPart in editable.CreateEditorParts())
                 {
                     WebPartToEdit.SetValue(editorPart, part);
+                    Zone.SetValue(editorPart, this);
                     editorParts.Add(editorPart, part);
                     Controls.Add(new LiteralControl("<h4>" + HttpUtility.HtmlEncode(editorPart.Title) + "</h4>"));
                     Controls.Add(editorPart);
+                    EnsureChildControlsMethod.Invoke(editorPart, null);
+                    WebPartManager.Adopt(editorPart);
                 }
+                AddGrid(part.ID, editable.WebBrowsableObject);
                 Controls.Add(new LiteralControl("</fieldset>"));
             }
             Button ok = new Button { ID = "OK", Text = "OK" };
             ok.Click += delegate
             {
-                foreach (KeyValuePair<EditorPart, WebPart> edited in editorParts)
-                    if (edited.Key.ApplyChanges()) manager.SavePersonalization(edited.Value);
+                foreach (EditorPart editorPart in editorParts.Keys) editorPart.ApplyChanges();
+                foreach (KeyValuePair<PropertyInfo, Control> input in grid)
+                {
+                    TextBox text = input.Value as TextBox;
+                    object value = text == null ? ((CheckBox)input.Value).Checked
+                        : text.Text.Length == 0 && input.Key.PropertyType != typeof(string) ? null
+                        : ComponentModel.TypeDescriptor.GetConverter(input.Key.PropertyType).ConvertFromInvariantString(text.Text);
+                    if (value != null) input.Key.SetValue(gridObjects[input.Value], value, null);
+                }
+                foreach (WebPart part in parts) manager.SavePersonalization(part);
             };
             Controls.Add(ok);
+        }
+
+        private void AddGrid(string id, object browsable)
+        {
+            foreach (PropertyInfo property in browsable.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+            {
+                WebBrowsableAttribute shown = (WebBrowsableAttribute)Attribute.GetCustomAttribute(property, typeof(WebBrowsableAttribute));
+                if (shown == null || !shown.Browsable || !property.CanWrite) continue;
+                WebDisplayNameAttribute name = (WebDisplayNameAttribute)Attribute.GetCustomAttribute(property, typeof(WebDisplayNameAttribute));
+                WebDescriptionAttribute description = (WebDescriptionAttribute)Attribute.GetCustomAttribute(property, typeof(WebDescriptionAttribute));
+                Control input = property.PropertyType == typeof(bool) ? (Control)new CheckBox() : new TextBox();
+                input.ID = id + "_" + property.Name;
+                Controls.Add(new LiteralControl(string.Format("<div><label title='{0}'>{1}</label> ",
+                    HttpUtility.HtmlAttributeEncode(description == null ? "" : description.Description),
+                    HttpUtility.HtmlEncode(name == null ? property.Name : name.DisplayName))));
+                Controls.Add(input);
+                Controls.Add(new LiteralControl("</div>"));
+                grid.Add(new KeyValuePair<PropertyInfo, Control>(property, input));
+                gridObjects[input] = browsable;
+            }
         }
 
         protected override void OnPreRender(EventArgs e)
         {
             base.OnPreRender(e);
             foreach (EditorPart editorPart in editorParts.Keys) editorPart.SyncChanges();
+            foreach (KeyValuePair<PropertyInfo, Control> input in grid)
+            {
+                object value = input.Key.GetValue(gridObjects[input.Value], null);
+                if (input.Value is CheckBox) ((CheckBox)input.Value).Checked = (bool)value;
+                else ((TextBox)input.Value).Text = Convert.ToString(value, Globalization.CultureInfo.InvariantCulture);
+            }
         }
     }
 }
 
 namespace Microsoft.SharePoint.WebPartPages
 {
+    using System.Web.UI;
     using System.Web.UI.WebControls.WebParts;
 
     public class WebPart : System.Web.UI.WebControls.WebParts.WebPart
     {
         private bool saveProperties;
+
+        /// <summary>The part's real child controls: Mono's Part hides them behind a collection that is neither rendered nor run.</summary>
+        public override ControlCollection Controls { get { return ((Control)this).Controls; } }
+
+        /// <summary>Rendering reads Direction, which Mono's WebPart does not implement (it throws).</summary>
+        public override System.Web.UI.WebControls.ContentDirection Direction { get { return System.Web.UI.WebControls.ContentDirection.NotSet; } set { } }
 
         /// <summary>Setting it keeps the part's Personalizable properties through the page's WebPartManager.</summary>
         public bool SaveProperties

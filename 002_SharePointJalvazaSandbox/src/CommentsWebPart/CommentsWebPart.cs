@@ -100,6 +100,9 @@ namespace SharePoint.Jalvaza.Sandbox.CommentsWebPart
             get { return this; }
         }
 
+        // Rendering reads Direction, which Mono's WebPart does not implement (it throws).
+        public override ContentDirection Direction { get { return ContentDirection.NotSet; } set { } }
+
         protected override void Render(HtmlTextWriter writer)
         {
             base.Render(writer);

@@ -1,0 +1,1 @@
+<%@ Application Inherits="SharePoint.Example.Global" Language="C#" %>
