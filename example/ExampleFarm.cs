@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Utilities;
 
 namespace SharePoint.Example
 {
@@ -20,6 +21,7 @@ namespace SharePoint.Example
         public static SPFarm Create(string root, int centralAdministrationPort, int contentPort, string currentUser)
         {
             partsRoot = root;
+            SPUtility.ResourcesDirectory = Path.Combine(root, "001_SharePointSecurity", "Resources");
             SPFarm farm = SPFarm.Create();
             farm.CurrentUserLoginName = currentUser;
             TeamSite(new SPAdministrationWebApplication(farm, centralAdministrationPort).Sites.Add("/", currentUser, ""), "Central Administration");

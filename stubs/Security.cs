@@ -213,9 +213,14 @@ namespace Microsoft.SharePoint
     public class SPRoleDefinitionCollection : IEnumerable
     {
         private readonly SPWeb web;
-        internal readonly List<SPRoleDefinition> Items = new List<SPRoleDefinition>();
+        internal readonly List<SPRoleDefinition> Items;
 
-        internal SPRoleDefinitionCollection(SPWeb web) { this.web = web; }
+        /// <summary>The web's definitions; an inheriting web's collection holds its parent's.</summary>
+        internal SPRoleDefinitionCollection(SPWeb web, List<SPRoleDefinition> items)
+        {
+            this.web = web;
+            Items = items;
+        }
 
         private const SPBasePermissions Read = SPBasePermissions.ViewListItems | SPBasePermissions.OpenItems
             | SPBasePermissions.ViewVersions | SPBasePermissions.ViewFormPages | SPBasePermissions.Open
@@ -232,7 +237,7 @@ namespace Microsoft.SharePoint
         /// <summary>A new site's role definitions, with SharePoint's built-in ids.</summary>
         internal static SPRoleDefinitionCollection BuiltIn(SPWeb web)
         {
-            SPRoleDefinitionCollection definitions = new SPRoleDefinitionCollection(web);
+            SPRoleDefinitionCollection definitions = new SPRoleDefinitionCollection(web, new List<SPRoleDefinition>());
             Action<int, string, SPBasePermissions, int> add = (id, name, permissions, order) =>
                 definitions.Items.Add(new SPRoleDefinition { Id = id, Name = name, Description = name, BasePermissions = permissions, Order = order });
             add(1073741829, "Full Control", SPBasePermissions.FullMask, 1);

@@ -84,14 +84,14 @@ namespace Microsoft.SharePoint
 
         public SPRoleDefinitionCollection RoleDefinitions
         {
-            get { return roleDefinitions ?? ParentWeb.RoleDefinitions; }
+            get { return roleDefinitions ?? new SPRoleDefinitionCollection(this, ParentWeb.RoleDefinitions.Items); }
         }
 
         /// <summary>Gives the web its own role definitions, copied or empty, and its own role assignments.</summary>
         internal void BreakRoleDefinitionInheritance(bool copyRoleDefinitions, bool copyRoleAssignments)
         {
             if (HasUniqueRoleDefinitions) return;
-            SPRoleDefinitionCollection own = new SPRoleDefinitionCollection(this);
+            SPRoleDefinitionCollection own = new SPRoleDefinitionCollection(this, new List<SPRoleDefinition>());
             if (copyRoleDefinitions)
                 foreach (SPRoleDefinition definition in ParentWeb.RoleDefinitions)
                     own.Items.Add(definition.CopyTo(this, definition.Id));
