@@ -126,7 +126,7 @@ namespace SharePoint.Example
             html.Append("<h2>Lists</h2>");
             foreach (SPList list in web.Lists)
             {
-                html.AppendFormat("<h3>{0}</h3><p>Fields: {1}</p><ul>", E(list.Title), E(Join(list.Fields, f => ((SPField)f).InternalName + ":" + ((SPField)f).Type)));
+                html.AppendFormat("<h3>{0} ({2})</h3><p>Fields: {1}</p><ul>", E(list.Title), E(Join(list.Fields, f => ((SPField)f).InternalName + ":" + ((SPField)f).Type)), list.ID);
                 foreach (SPListItem item in list.Items)
                     html.AppendFormat("<li>{0}</li>", E(Join(list.Fields, f => ((SPField)f).InternalName + "=" + item[((SPField)f).InternalName])));
                 html.Append("</ul>");

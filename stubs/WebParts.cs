@@ -94,7 +94,7 @@ namespace System.Web.UI.WebControls.WebParts
     /// <summary>
     /// In edit mode, shows each web part's editor parts (IWebEditable.CreateEditorParts) and, as a property grid, the
     /// WebBrowsable properties of its WebBrowsableObject under their display names. SyncChanges runs before they
-    /// render; the OK button calls ApplyChanges, sets the grid's values and keeps the parts' properties.
+    /// render; the OK button sets the grid's values, then calls ApplyChanges, and keeps the parts' properties.
     /// </summary>
     public class EditorZone : Control, INamingContainer
     {
@@ -133,7 +133,6 @@ namespace System.Web.UI.WebControls.WebParts
             Button ok = new Button { ID = "OK", Text = "OK" };
             ok.Click += delegate
             {
-                foreach (EditorPart editorPart in editorParts.Keys) editorPart.ApplyChanges();
                 foreach (KeyValuePair<PropertyInfo, Control> input in grid)
                 {
                     TextBox text = input.Value as TextBox;
@@ -142,6 +141,7 @@ namespace System.Web.UI.WebControls.WebParts
                         : ComponentModel.TypeDescriptor.GetConverter(input.Key.PropertyType).ConvertFromInvariantString(text.Text);
                     if (value != null) input.Key.SetValue(gridObjects[input.Value], value, null);
                 }
+                foreach (EditorPart editorPart in editorParts.Keys) editorPart.ApplyChanges();
                 foreach (WebPart part in parts) manager.SavePersonalization(part);
             };
             Controls.Add(ok);
