@@ -1,0 +1,143 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace SharePoint.Tests
+{
+    /// <summary>The jobs as a user does them on the example host.</summary>
+    public class HostTests : IClassFixture<RunningHost>
+    {
+        private const string UsageMonitorId = "4f3c1b2e-8d6a-4e57-9a0b-6c2d7e8f9a10";
+        private readonly RunningHost host;
+
+        public HostTests(RunningHost host)
+        {
+            this.host = host;
+        }
+
+        private string Feature(string site, string id, string action)
+        {
+            return Regex.Match(host.Post(site + "/_layouts/ManageFeatures.aspx", new System.Collections.Specialized.NameValueCollection { { "feature", id }, { "action", action } }),
+                "<p id='message'>([^<]*)").Groups[1].Value;
+        }
+
+        private string AddItem(string site, string list, string values)
+        {
+            return host.Post(site + "/_layouts/State.aspx", new System.Collections.Specialized.NameValueCollection { { "list", list }, { "values", values } });
+        }
+
+        private string ListId(string site, string list)
+        {
+            return Regex.Match(host.Get(site + "/_layouts/State.aspx"), "<h3>" + list + " \\(([^)]*)\\)").Groups[1].Value;
+        }
+
+        [Fact]
+        public void FeaturesPageRunsTheDiagnosticsDemoReceiverIntoTheLog()
+        {
+            string news = RunningHost.Content + "/sites/news";
+            int before = File.ReadAllLines(RunningHost.Log).Length;
+
+            Assert.Equal("SharePoint Diagnostics Demo: Activate done.", Feature(news, "b55432aa-d1fd-4ac0-bcfd-1a8d84d7281c", "Activate"));
+            Assert.Equal("SharePoint Diagnostics Demo: Deactivate done.", Feature(news, "b55432aa-d1fd-4ac0-bcfd-1a8d84d7281c", "Deactivate"));
+
+            string[] entries = File.ReadAllLines(RunningHost.Log).Skip(before).ToArray();
+            Assert.Equal(3, entries.Length);
+            Assert.EndsWith("Information SharePointDiagnosticsDemoFeature activated", entries[0]);
+            Assert.EndsWith("Error System.Exception: exception", entries[1]);
+            Assert.EndsWith("Information SharePointDiagnosticsDemoFeature deactivated", entries[2]);
+        }
+
+        [Fact]
+        public void StatePageAddsAnItemFromFieldValues()
+        {
+            string page = AddItem(RunningHost.Content + "/sites/news", "Articles", "Title=Third article");
+
+            Assert.Contains("<p id='message'>Item 3 added to Articles.</p>", page);
+            Assert.Contains("ID=3, Title=Third article", host.Get(RunningHost.Content + "/sites/news/_layouts/State.aspx"));
+        }
+
+        [Fact]
+        public void CommentsWebPartTakesItsListInEditModeAndRendersItsOptionsOrErrors()
+        {
+            Feature(RunningHost.Admin, UsageMonitorId, "Activate");
+            string edit = RunningHost.Content + "/WebParts.aspx?DisplayMode=Design";
+            string view = RunningHost.Content + "/WebParts.aspx?ArticleId=1";
+            string comments = ListId(RunningHost.Content, "Comments");
+            string list = "EditorZone$Comments_settingseditorPart$ctl00=";
+
+            Assert.Equal(new[] { "0", comments }, Regex.Matches(host.Get(edit), "<option (?:selected=\"selected\" )?value=\"([^\"]*)\">(?:Not selected|Comments)<")
+                .Cast<Match>().Select(m => m.Groups[1].Value));
+            host.Submit(edit, "EditorZone$OK", list + "0", "EditorZone$Comments_CommentsListName=Missing", "EditorZone$Comments_QueryParameterName=ArticleId");
+            Assert.Contains("List with name 'Missing' not found.", host.Get(view));
+            host.Submit(edit, "EditorZone$OK", list + "0", "EditorZone$Comments_CommentsListName=Articles", "EditorZone$Comments_CommentsTextFieldName=CommentText");
+            Assert.Contains("No CommentText field found.", host.Get(view));
+            host.Submit(edit, "EditorZone$OK", list + comments, "EditorZone$Comments_QueryParameterName=");
+            Assert.Contains("No parameter was transferred.", host.Get(view));
+            host.Submit(edit, "EditorZone$OK", list + comments, "EditorZone$Comments_QueryParameterName=ArticleId");
+
+            Assert.Contains("var options = {commentsListName:\"" + comments + "\",enableDelete:true,commentsTextFieldName:\"CommentText\","
+                + "commentsArticleIdFieldName:\"ParentId\",commentsArticleIdFieldType:\"Lookup\",commentsParentFieldName:\"ParentCommentId\","
+                + "queryParameterName:\"ArticleId\",lang:\"de-DE\"};", host.Get(view));
+            Assert.DoesNotContain("var options", host.Get(RunningHost.Content + "/WebParts.aspx"));
+        }
+
+        [Fact]
+        public void DataViewEditorPartsStoreTheSourcesAndSaveTheXslTemplate()
+        {
+            Feature(RunningHost.Admin, UsageMonitorId, "Activate");
+            string news = RunningHost.Content + "/sites/news";
+            string edit = news + "/WebParts.aspx?DisplayMode=Design";
+            string articles = ListId(news, "Articles");
+            string sources = "[{\"ListId\":\"" + articles + "\",\"WebUrl\":\"\",\"CacheOnClient\":true}]";
+            const string xsl = "EditorZone$DataView_xslsourceeditorPart$ctl00=";
+
+            host.Submit(edit, "EditorZone$OK", "EditorZone$DataView_datasourceeditorPart$datasourcedata=" + sources, xsl + "{\"Title\":\"news\",\"Xsl\":\"<a/>\"}");
+            Assert.Matches("datasources:\\[\\{\"ListId\":\"" + articles + "\",\"WebUrl\":\"\",\"Modified\":\"[^\"]+\",\"CacheOnClient\":true\\}\\]", host.Get(news + "/WebParts.aspx"));
+            Assert.Contains("{&quot;Title&quot;:&quot;news&quot;,&quot;Xsl&quot;:&quot;\\u003ca/\\u003e&quot;}", host.Get(edit));
+
+            host.Submit(edit, "EditorZone$OK", xsl + "{\"Title\":\"news\",\"Xsl\":\"<b/>\"}");
+            Assert.Contains("&quot;Xsl&quot;:&quot;\\u003cb/\\u003e&quot;", host.Get(edit));
+            Assert.Contains("Style Library/Jalvaza/JalvazaDataView/XSL/news.xsl: Published<", host.Get(news + "/_layouts/State.aspx"));
+            Assert.Contains("<span style=\"color:Red;\">Please specify XSL data (name is required)</span>", host.Submit(edit, "EditorZone$OK", xsl));
+        }
+
+        [Fact]
+        public void ManagePageShowsTheNextRunRunsTheJobAndChangesTheSchedule()
+        {
+            string manage = RunningHost.Admin + "/_admin/SharePoint.UsageMonitor/Manage.aspx";
+            Feature(RunningHost.Admin, UsageMonitorId, "Activate");
+            AddItem(RunningHost.Admin, "SUM_Configuration", "SiteUrl=" + RunningHost.Content + "/sites/news");
+            AddItem(RunningHost.Admin, "SUM_Configuration", "SiteUrl=http://127.0.0.1:1/none");
+
+            Assert.Matches("Timer job will next run at \\d\\d/\\d\\d/\\d{4} 12:00 AM\\.", host.Get(manage));
+            Assert.Contains("Timer job has been executed.", host.Submit(manage, "btnExecute"));
+            string state = host.Get(RunningHost.Admin + "/_layouts/State.aspx");
+            Assert.Matches("SiteUsage=\\d+, SiteUrl=" + RunningHost.Content + "/sites/news, DateLogged=", state);
+            Assert.Contains("The site http://127.0.0.1:1/none could not be found in the Web application.", state);
+
+            Assert.Contains("Timer job schedule updated.", host.Submit(manage, "btnUpdateSchedule", "schedule=rbtHour"));
+            Assert.Matches("Timer job will next run at \\d\\d/\\d\\d/\\d{4} \\d\\d:00 [AP]M\\.", host.Get(manage));
+            host.Submit(manage, "btnUpdateSchedule", "schedule=rbtMinutes", "txtMinutes=7");
+            Assert.Matches("Timer job will next run at \\d\\d/\\d\\d/\\d{4} \\d\\d:\\d\\d [AP]M\\.", host.Get(manage));
+        }
+
+        [Fact]
+        public void UsageWebPartSavesTheChosenSiteAndShowsTheChart()
+        {
+            Feature(RunningHost.Admin, UsageMonitorId, "Activate");
+            string site = RunningHost.Content + "/sites/news";
+            AddItem(RunningHost.Admin, "SUM_Configuration", "SiteUrl=" + site);
+            string edit = RunningHost.Content + "/WebParts.aspx?DisplayMode=Design";
+
+            Assert.Matches("<option (selected=\"selected\" )?value=\"" + site + "\">", host.Get(edit));
+            host.Submit(edit, "SiteDiskUsage$ctl00$btnSave", "SiteDiskUsage$ctl00$ddlSiteCollections=" + site, "SiteDiskUsage$ctl00$txtLineColor=00FF00");
+
+            string view = host.Get(RunningHost.Content + "/WebParts.aspx");
+            Assert.Contains("href=\"" + site + "\">" + site + "</a>", view);
+            Assert.Equal(30, Regex.Matches(view, "<set name='\\d+' value='[0-9.E-]+' hoverText='\\d+/\\d+' alpha='\\d+' color='00FF00' showName='1' />").Count);
+            Assert.Matches("lblCurrentSiteUsage\">[0-9.]+<", view);
+            Assert.Matches("lblDifSiteUsagePercent\">[0-9.]+<", view);
+        }
+    }
+}
