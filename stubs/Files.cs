@@ -23,11 +23,6 @@ namespace Microsoft.SharePoint
         public SPListItem Item { get; internal set; }
         internal bool IsRootFolder { get { return ParentFolder == null; } }
 
-        public string ServerRelativeUrl
-        {
-            get { return (ParentList.ParentWeb.ServerRelativeUrl == "/" ? "" : ParentList.ParentWeb.ServerRelativeUrl) + "/" + Url; }
-        }
-
         internal SPFolder(SPList list, SPFolder parent, string name)
         {
             ParentList = list;
@@ -118,7 +113,6 @@ namespace Microsoft.SharePoint
         public DateTime TimeLastModified { get; private set; }
 
         public string Url { get { return ParentFolder.Url + "/" + Name; } }
-        public string ServerRelativeUrl { get { return ParentFolder.ServerRelativeUrl + "/" + Name; } }
         public long Length { get { return content.Length; } }
         public SPCheckOutType CheckOutType { get { return CheckedOutByUser == null ? SPCheckOutType.None : SPCheckOutType.Online; } }
 

@@ -233,7 +233,6 @@ namespace Microsoft.SharePoint
         public string InternalName { get; private set; }
         public string StaticName { get { return InternalName; } }
         public SPFieldType Type { get; private set; }
-        public bool Required { get; set; }
         public SPList ParentList { get; private set; }
 
         internal SPField(SPList list, string title, string internalName, SPFieldType type)
@@ -273,13 +272,7 @@ namespace Microsoft.SharePoint
 
     public class SPFieldLookup : SPField
     {
-        public string LookupList { get; private set; }
-
-        internal SPFieldLookup(SPList list, string title, string internalName, Guid lookupListId)
-            : base(list, title, internalName, SPFieldType.Lookup)
-        {
-            LookupList = lookupListId.ToString("B");
-        }
+        internal SPFieldLookup(SPList list, string title, string internalName) : base(list, title, internalName, SPFieldType.Lookup) { }
     }
 
     public class SPFieldCollection : IEnumerable
@@ -318,13 +311,12 @@ namespace Microsoft.SharePoint
             string internalName = strDisplayName.Replace(" ", "_x0020_");
             SPField field = type == SPFieldType.Text ? new SPFieldText(list, strDisplayName, internalName)
                 : new SPField(list, strDisplayName, internalName, type);
-            field.Required = bRequired;
             return Add(field);
         }
 
         public string AddLookup(string displayName, Guid lookupListId, bool bRequired)
         {
-            return Add(new SPFieldLookup(list, displayName, displayName.Replace(" ", "_x0020_"), lookupListId) { Required = bRequired });
+            return Add(new SPFieldLookup(list, displayName, displayName.Replace(" ", "_x0020_")));
         }
 
         internal string Add(SPField field)
@@ -405,9 +397,6 @@ namespace Microsoft.SharePoint
         public string Title { get; internal set; }
         public StringCollection ViewFields { get; internal set; }
         public string Query { get; internal set; }
-        public uint RowLimit { get; internal set; }
-        public bool Paged { get; internal set; }
-        public bool DefaultView { get; internal set; }
     }
 
     public class SPViewCollection : IEnumerable
@@ -418,8 +407,7 @@ namespace Microsoft.SharePoint
 
         public SPView Add(string strViewName, StringCollection strCollViewFields, string strQuery, uint iRowLimit, bool bPaged, bool bMakeViewDefault)
         {
-            if (bMakeViewDefault) items.ForEach(v => v.DefaultView = false);
-            SPView view = new SPView { Title = strViewName, ViewFields = strCollViewFields, Query = strQuery, RowLimit = iRowLimit, Paged = bPaged, DefaultView = bMakeViewDefault };
+            SPView view = new SPView { Title = strViewName, ViewFields = strCollViewFields, Query = strQuery };
             items.Add(view);
             return view;
         }

@@ -103,8 +103,7 @@ namespace System.Web.UI.WebControls.WebParts
         private static readonly FieldInfo Zone = typeof(EditorPart).GetField("zone", BindingFlags.NonPublic | BindingFlags.Instance);
         private static readonly MethodInfo EnsureChildControlsMethod = typeof(Control).GetMethod("EnsureChildControls", BindingFlags.NonPublic | BindingFlags.Instance);
         private readonly Dictionary<EditorPart, WebPart> editorParts = new Dictionary<EditorPart, WebPart>();
-        private readonly List<KeyValuePair<PropertyInfo, Control>> grid = new List<KeyValuePair<PropertyInfo, Control>>();
-        private readonly Dictionary<Control, object> gridObjects = new Dictionary<Control, object>();
+        private readonly List<Tuple<PropertyInfo, Control, object>> grid = new List<Tuple<PropertyInfo, Control, object>>();
 
         protected override void OnInit(EventArgs e)
         {
@@ -133,13 +132,13 @@ namespace System.Web.UI.WebControls.WebParts
             Button ok = new Button { ID = "OK", Text = "OK" };
             ok.Click += delegate
             {
-                foreach (KeyValuePair<PropertyInfo, Control> input in grid)
+                foreach (Tuple<PropertyInfo, Control, object> input in grid)
                 {
-                    TextBox text = input.Value as TextBox;
-                    object value = text == null ? ((CheckBox)input.Value).Checked
-                        : text.Text.Length == 0 && input.Key.PropertyType != typeof(string) ? null
-                        : ComponentModel.TypeDescriptor.GetConverter(input.Key.PropertyType).ConvertFromInvariantString(text.Text);
-                    if (value != null) input.Key.SetValue(gridObjects[input.Value], value, null);
+                    TextBox text = input.Item2 as TextBox;
+                    object value = text == null ? ((CheckBox)input.Item2).Checked
+                        : text.Text.Length == 0 && input.Item1.PropertyType != typeof(string) ? null
+                        : ComponentModel.TypeDescriptor.GetConverter(input.Item1.PropertyType).ConvertFromInvariantString(text.Text);
+                    if (value != null) input.Item1.SetValue(input.Item3, value, null);
                 }
                 foreach (EditorPart editorPart in editorParts.Keys) editorPart.ApplyChanges();
                 foreach (WebPart part in parts) manager.SavePersonalization(part);
@@ -162,8 +161,7 @@ namespace System.Web.UI.WebControls.WebParts
                     HttpUtility.HtmlEncode(name == null ? property.Name : name.DisplayName))));
                 Controls.Add(input);
                 Controls.Add(new LiteralControl("</div>"));
-                grid.Add(new KeyValuePair<PropertyInfo, Control>(property, input));
-                gridObjects[input] = browsable;
+                grid.Add(Tuple.Create(property, input, browsable));
             }
         }
 
@@ -171,11 +169,11 @@ namespace System.Web.UI.WebControls.WebParts
         {
             base.OnPreRender(e);
             foreach (EditorPart editorPart in editorParts.Keys) editorPart.SyncChanges();
-            foreach (KeyValuePair<PropertyInfo, Control> input in grid)
+            foreach (Tuple<PropertyInfo, Control, object> input in grid)
             {
-                object value = input.Key.GetValue(gridObjects[input.Value], null);
-                if (input.Value is CheckBox) ((CheckBox)input.Value).Checked = (bool)value;
-                else ((TextBox)input.Value).Text = Convert.ToString(value, Globalization.CultureInfo.InvariantCulture);
+                object value = input.Item1.GetValue(input.Item3, null);
+                if (input.Item2 is CheckBox) ((CheckBox)input.Item2).Checked = (bool)value;
+                else ((TextBox)input.Item2).Text = Convert.ToString(value, Globalization.CultureInfo.InvariantCulture);
             }
         }
     }
