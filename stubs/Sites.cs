@@ -208,7 +208,8 @@ namespace Microsoft.SharePoint
                     string url = new Uri(http.Request.Url, http.Request.RawUrl).ToString();
                     try
                     {
-                        context = new SPContext { Site = SPSite.FindByUrl(url), Web = new SPSite(url).OpenWeb() };
+                        SPSite site = new SPSite(url);
+                        context = new SPContext { Site = site, Web = site.OpenWeb() };
                     }
                     catch (FileNotFoundException)
                     {
