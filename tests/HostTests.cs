@@ -89,15 +89,18 @@ namespace SharePoint.Tests
             string news = RunningHost.Content + "/sites/news";
             string edit = news + "/WebParts.aspx?DisplayMode=Design";
             string articles = ListId(news, "Articles");
-            string sources = "[{\"ListId\":\"" + articles + "\",\"WebUrl\":\"\",\"CacheOnClient\":true}]";
             const string xsl = "EditorZone$DataView_xslsourceeditorPart$ctl00=";
 
-            host.Submit(edit, "EditorZone$OK", "EditorZone$DataView_datasourceeditorPart$datasourcedata=" + sources, xsl + "{\"Title\":\"news\",\"Xsl\":\"<a/>\"}");
-            Assert.Matches("datasources:\\[\\{\"ListId\":\"" + articles + "\",\"WebUrl\":\"\",\"Modified\":\"[^\"]+\",\"CacheOnClient\":true\\}\\]", host.Get(news + "/WebParts.aspx"));
+            host.Submit(edit, "EditorZone$OK", "EditorZone$DataView_datasourceeditorPart$datasourcedata=[{\"ListId\":\"" + articles + "\",\"WebUrl\":\"\"}]", xsl + "{\"Title\":\"news\",\"Xsl\":\"<a/>\"}");
+            foreach (string page in new[] { news + "/WebParts.aspx", edit })
+            {
+                Assert.Matches("datasources:\\[\\{\"ListId\":\"" + articles + "\",\"WebUrl\":\"\",\"Modified\":\"[^\"]+\",\"CacheOnClient\":true\\}\\]", host.Get(page));
+                Assert.Contains("xsltemplate: {\"Title\":\"news.xsl\",\"Xsl\":\"&lt;a/&gt;\"}", host.Get(page));
+            }
             Assert.Contains("{&quot;Title&quot;:&quot;news&quot;,&quot;Xsl&quot;:&quot;\\u003ca/\\u003e&quot;}", host.Get(edit));
 
             host.Submit(edit, "EditorZone$OK", xsl + "{\"Title\":\"news\",\"Xsl\":\"<b/>\"}");
-            Assert.Contains("&quot;Xsl&quot;:&quot;\\u003cb/\\u003e&quot;", host.Get(edit));
+            Assert.Contains("xsltemplate: {\"Title\":\"news.xsl\",\"Xsl\":\"&lt;b/&gt;\"}", host.Get(news + "/WebParts.aspx"));
             Assert.Contains("Style Library/Jalvaza/JalvazaDataView/XSL/news.xsl: Published<", host.Get(news + "/_layouts/State.aspx"));
             Assert.Contains("<span style=\"color:Red;\">Please specify XSL data (name is required)</span>", host.Submit(edit, "EditorZone$OK", xsl));
         }

@@ -100,6 +100,9 @@ namespace SharePoint.Jalvaza.Sandbox.DataViewWebPart
         // Rendering reads Direction, which Mono's WebPart does not implement (it throws).
         public override ContentDirection Direction { get { return ContentDirection.NotSet; } set { } }
 
+        // Mono's WebPart does not implement SetPersonalizationDirty (it throws): keeps the Personalizable properties through the page's WebPartManager.
+        protected new void SetPersonalizationDirty() { WebPartManager.GetCurrentWebPartManager(Page).SavePersonalization(this); }
+
         protected override void Render(HtmlTextWriter writer)
         {
             base.Render(writer);
