@@ -30,7 +30,7 @@ namespace SharePoint.Example
         }
     }
 
-    /// <summary>Activates and deactivates each installed feature on the site, web or web application its scope names.</summary>
+    /// <summary>Activates and deactivates each installed feature on the site, web or web application its scope names, and uninstalls it from the farm.</summary>
     public class ManageFeaturesPage : ExamplePage
     {
         protected override void OnLoad(EventArgs e)
@@ -41,9 +41,9 @@ namespace SharePoint.Example
             SPFeatureDefinition definition = SPFarm.Local.FeatureDefinitions[new Guid(Request.Form["feature"])];
             try
             {
-                SPFeatureCollection features = FeaturesOf(definition.Scope, SPContext.Current);
-                if (Request.Form["action"] == "Activate") features.Add(definition.Id);
-                else features.Remove(definition.Id);
+                if (Request.Form["action"] == "Uninstall") SPFarm.Local.FeatureDefinitions.Remove(definition.Id);
+                else if (Request.Form["action"] == "Activate") FeaturesOf(definition.Scope, SPContext.Current).Add(definition.Id);
+                else FeaturesOf(definition.Scope, SPContext.Current).Remove(definition.Id);
                 Message = definition.DisplayName + ": " + Request.Form["action"] + " done.";
             }
             catch (Exception ex)
@@ -70,7 +70,7 @@ namespace SharePoint.Example
             {
                 bool active = FeaturesOf(definition.Scope, context)[definition.Id] != null;
                 html.AppendFormat("<tr><td>{0}</td><td>{1}</td><td>{2}</td><td><form method='post'><input type='hidden' name='feature' value='{3}'/>"
-                    + "<input type='submit' name='action' value='{4}'/></form></td></tr>",
+                    + "<input type='submit' name='action' value='{4}'/> <input type='submit' name='action' value='Uninstall'/></form></td></tr>",
                     E(definition.DisplayName), definition.Scope, active ? "Active" : "", definition.Id, active ? "Deactivate" : "Activate");
             }
             html.Append("</table>");

@@ -15,19 +15,17 @@ namespace Microsoft.SharePoint.Administration
         private readonly List<SPPersistedObject> children = new List<SPPersistedObject>();
 
         public string Name { get; set; }
-        public Guid Id { get; private set; }
         public SPPersistedObject Parent { get; private set; }
 
         protected SPPersistedObject() { }
 
-        protected SPPersistedObject(string name, SPPersistedObject parent) : this(name, parent, Guid.NewGuid()) { }
-
-        protected SPPersistedObject(string name, SPPersistedObject parent, Guid id)
+        protected SPPersistedObject(string name, SPPersistedObject parent)
         {
             Name = name;
             Parent = parent;
-            Id = id;
         }
+
+        protected SPPersistedObject(string name, SPPersistedObject parent, Guid id) : this(name, parent) { }
 
         /// <summary>The stored child of type T with that name, or null.</summary>
         public T GetChild<T>(string name) where T : SPPersistedObject
@@ -125,7 +123,6 @@ namespace Microsoft.SharePoint.Administration
     public class SPJobDefinitionCollection : IEnumerable
     {
         internal readonly List<SPJobDefinition> Items = new List<SPJobDefinition>();
-        public int Count { get { return Items.Count; } }
         public IEnumerator GetEnumerator() { return Items.ToList().GetEnumerator(); }
     }
 
@@ -133,16 +130,12 @@ namespace Microsoft.SharePoint.Administration
     {
         public string Title { get; set; }
         public SPSchedule Schedule { get; set; }
-        public SPJobLockType LockType { get; private set; }
         public SPWebApplication WebApplication { get { return Parent as SPWebApplication; } }
 
         public SPJobDefinition() { }
 
         public SPJobDefinition(string name, SPWebApplication webApplication, SPServer server, SPJobLockType lockType)
-            : base(name, webApplication)
-        {
-            LockType = lockType;
-        }
+            : base(name, webApplication) { }
 
         /// <summary>Stores the job and registers it in its web application's JobDefinitions.</summary>
         public override void Update()

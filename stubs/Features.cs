@@ -30,7 +30,7 @@ namespace Microsoft.SharePoint
         public string Value { get; set; }
     }
 
-    public class SPFeaturePropertyCollection : IEnumerable
+    public class SPFeaturePropertyCollection
     {
         private readonly List<SPFeatureProperty> items = new List<SPFeatureProperty>();
 
@@ -40,11 +40,7 @@ namespace Microsoft.SharePoint
             get { return items.Find(p => p.Name == name); }
         }
 
-        public int Count { get { return items.Count; } }
-
         internal void Add(SPFeatureProperty property) { items.Add(property); }
-
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
     public class SPFeatureDefinition
@@ -105,8 +101,6 @@ namespace Microsoft.SharePoint
             get { return items.Find(d => d.Id == id); }
         }
 
-        public int Count { get { return items.Count; } }
-
         /// <summary>Installs the feature that a Feature.xml describes and runs FeatureInstalled.</summary>
         public SPFeatureDefinition Add(string featureXmlPath)
         {
@@ -140,10 +134,9 @@ namespace Microsoft.SharePoint
         public Guid DefinitionId { get { return Definition.Id; } }
         /// <summary>The web application, site collection or web the feature is active on.</summary>
         public object Parent { get; internal set; }
-        public SPFeaturePropertyCollection Properties { get { return Definition.Properties; } }
     }
 
-    public class SPFeatureCollection : IEnumerable
+    public class SPFeatureCollection
     {
         private readonly object parent;
         private readonly SPFeatureScope scope;
@@ -160,8 +153,6 @@ namespace Microsoft.SharePoint
         {
             get { return items.Find(f => f.DefinitionId == featureId); }
         }
-
-        public int Count { get { return items.Count; } }
 
         /// <summary>Activates an installed feature of this scope and runs its FeatureActivated.</summary>
         public SPFeature Add(Guid featureId)
@@ -198,8 +189,6 @@ namespace Microsoft.SharePoint
                 receiver.FeatureDeactivating(new SPFeatureReceiverProperties { Feature = feature, Definition = feature.Definition });
             items.Remove(feature);
         }
-
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
     public class SPException : Exception

@@ -42,7 +42,6 @@ namespace Microsoft.SharePoint
         internal SPFolderCollection(SPFolder parent) { this.parent = parent; }
 
         public int Count { get { return items.Count; } }
-        public SPFolder this[int index] { get { return items[index]; } }
 
         /// <summary>The sub-folder with that name, or null.</summary>
         public SPFolder this[string name]
@@ -71,9 +70,6 @@ namespace Microsoft.SharePoint
         private readonly List<SPFile> items = new List<SPFile>();
 
         internal SPFileCollection(SPFolder folder) { this.folder = folder; }
-
-        public int Count { get { return items.Count; } }
-        public SPFile this[int index] { get { return items[index]; } }
 
         /// <summary>The file with that name, or null.</summary>
         public SPFile this[string name]

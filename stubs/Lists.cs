@@ -29,9 +29,6 @@ namespace Microsoft.SharePoint
 
         internal SPListCollection(SPWeb web) { this.web = web; }
 
-        public int Count { get { return items.Count; } }
-        public SPList this[int index] { get { return items[index]; } }
-
         /// <summary>The list with that title, or null.</summary>
         public SPList this[string title]
         {
@@ -62,7 +59,7 @@ namespace Microsoft.SharePoint
 
         public Guid ID { get; private set; }
         public string Title { get; set; }
-        public string Description { get; set; }
+        public string Description { set { } }
         public bool Hidden { get; set; }
         public bool ForceCheckout { get; set; }
         public SPListTemplateType BaseTemplate { get; private set; }
@@ -143,9 +140,6 @@ namespace Microsoft.SharePoint
             this.items = items.ToList();
         }
 
-        public int Count { get { return items.Count; } }
-        public SPListItem this[int index] { get { return items[index]; } }
-
         /// <summary>A new item of the list, stored by its Update.</summary>
         public SPListItem Add() { return new SPListItem(list); }
 
@@ -177,8 +171,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public string Title { get { return this["Title"] as string; } }
-
         /// <summary>The value of the field with that display or internal name; throws where the list has no such field.</summary>
         public object this[string fieldName]
         {
@@ -188,7 +180,6 @@ namespace Microsoft.SharePoint
 
         public object this[Guid fieldId]
         {
-            get { return Get(ParentList.Fields[fieldId]); }
             set { values[ParentList.Fields[fieldId].InternalName] = ParentList.Fields[fieldId].ToValue(value); }
         }
 
@@ -233,12 +224,10 @@ namespace Microsoft.SharePoint
         public string InternalName { get; private set; }
         public string StaticName { get { return InternalName; } }
         public SPFieldType Type { get; private set; }
-        public SPList ParentList { get; private set; }
 
         internal SPField(SPList list, string title, string internalName, SPFieldType type)
         {
             Id = Guid.NewGuid();
-            ParentList = list;
             Title = title;
             InternalName = internalName;
             Type = type;
@@ -281,8 +270,6 @@ namespace Microsoft.SharePoint
         private readonly List<SPField> items = new List<SPField>();
 
         internal SPFieldCollection(SPList list) { this.list = list; }
-
-        public int Count { get { return items.Count; } }
 
         /// <summary>The field with that display or internal name; throws where there is none.</summary>
         public SPField this[string displayName]
@@ -368,20 +355,16 @@ namespace Microsoft.SharePoint
     public class SPContentType
     {
         public SPContentTypeId Id { get; private set; }
-        public string Name { get; set; }
 
         public SPContentType(SPContentTypeId contentTypeId, SPContentTypeCollection contentTypes, string name)
         {
             Id = contentTypeId;
-            Name = name;
         }
     }
 
     public class SPContentTypeCollection : IEnumerable
     {
         private readonly List<SPContentType> items = new List<SPContentType>();
-
-        public int Count { get { return items.Count; } }
 
         public SPContentType Add(SPContentType contentType)
         {
@@ -392,27 +375,14 @@ namespace Microsoft.SharePoint
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
-    public class SPView
+    public class SPView { }
+
+    public class SPViewCollection
     {
-        public string Title { get; internal set; }
-        public StringCollection ViewFields { get; internal set; }
-        public string Query { get; internal set; }
-    }
-
-    public class SPViewCollection : IEnumerable
-    {
-        private readonly List<SPView> items = new List<SPView>();
-
-        public int Count { get { return items.Count; } }
-
         public SPView Add(string strViewName, StringCollection strCollViewFields, string strQuery, uint iRowLimit, bool bPaged, bool bMakeViewDefault)
         {
-            SPView view = new SPView { Title = strViewName, ViewFields = strCollViewFields, Query = strQuery };
-            items.Add(view);
-            return view;
+            return new SPView();
         }
-
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
     /// <summary>A CAML query: its Where is evaluated on each item (And, Or, Eq, Neq, Gt, Lt, Geq, Leq, Contains, BeginsWith, IsNull, IsNotNull).</summary>

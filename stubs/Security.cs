@@ -113,9 +113,6 @@ namespace Microsoft.SharePoint
 
         internal SPUserCollection(SPSite site) { this.site = site; }
 
-        public int Count { get { return Items.Count; } }
-        public SPUser this[int index] { get { return Items[index]; } }
-
         /// <summary>Throws where no user has that login.</summary>
         public SPUser this[string loginName]
         {
@@ -150,9 +147,6 @@ namespace Microsoft.SharePoint
             this.site = site;
             Items = items ?? new List<SPGroup>();
         }
-
-        public int Count { get { return Items.Count; } }
-        public SPGroup this[int index] { get { return Items[index]; } }
 
         /// <summary>Throws where no group has that name.</summary>
         public SPGroup this[string name]
@@ -255,8 +249,6 @@ namespace Microsoft.SharePoint
             return definitions;
         }
 
-        public int Count { get { return Items.Count; } }
-
         /// <summary>Throws where no definition has that name.</summary>
         public SPRoleDefinition this[string name]
         {
@@ -311,7 +303,6 @@ namespace Microsoft.SharePoint
         internal readonly List<SPRoleDefinition> Items = new List<SPRoleDefinition>();
 
         public int Count { get { return Items.Count; } }
-        public SPRoleDefinition this[int index] { get { return Items[index]; } }
 
         public void Add(SPRoleDefinition roleDefinition)
         {
@@ -369,7 +360,6 @@ namespace Microsoft.SharePoint
         internal SPRoleAssignmentCollection(SPSecurableObject parent) { this.parent = parent; }
 
         public int Count { get { return Items.Count; } }
-        public SPRoleAssignment this[int index] { get { return Items[index]; } }
 
         /// <summary>Throws where the principal has no assignment here.</summary>
         public SPRoleAssignment GetAssignmentByPrincipal(SPPrincipal principal)

@@ -9,15 +9,12 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
 {
-    public class SPSiteCollection : IEnumerable
+    public class SPSiteCollection
     {
         private readonly SPWebApplication webApplication;
         internal readonly List<SPSite> Items = new List<SPSite>();
 
         internal SPSiteCollection(SPWebApplication webApplication) { this.webApplication = webApplication; }
-
-        public int Count { get { return Items.Count; } }
-        public SPSite this[int index] { get { return Items[index]; } }
 
         /// <summary>Creates a site collection at a server-relative URL, with its root web and owner.</summary>
         public SPSite Add(string siteUrl, string ownerLogin, string ownerEmail)
@@ -28,8 +25,6 @@ namespace Microsoft.SharePoint
             site.Owner.Email = ownerEmail;
             return site;
         }
-
-        public IEnumerator GetEnumerator() { return Items.GetEnumerator(); }
     }
 
     public struct UsageInfo
@@ -50,8 +45,6 @@ namespace Microsoft.SharePoint
         internal List<SPWeb> AllWebs { get; private set; }
         internal SPGroupCollection Groups { get; private set; }
         internal SPUserCollection Users { get; private set; }
-
-        public string Url { get { return WebApplication.Url + (ServerRelativeUrl == "/" ? "" : ServerRelativeUrl); } }
 
         internal SPSite(SPWebApplication webApplication, string serverRelativeUrl)
         {
@@ -159,14 +152,12 @@ namespace Microsoft.SharePoint
         public void Dispose() { }
     }
 
-    public class SPWebCollection : IEnumerable
+    public class SPWebCollection
     {
         private readonly SPWeb parent;
         internal readonly List<SPWeb> Items = new List<SPWeb>();
 
         internal SPWebCollection(SPWeb parent) { this.parent = parent; }
-
-        public int Count { get { return Items.Count; } }
 
         /// <summary>Creates a sub-web that inherits its parent's permissions.</summary>
         public SPWeb Add(string name)
@@ -176,8 +167,6 @@ namespace Microsoft.SharePoint
             Items.Add(web);
             return web;
         }
-
-        public IEnumerator GetEnumerator() { return Items.GetEnumerator(); }
     }
 
     public delegate void CodeToRunElevated();

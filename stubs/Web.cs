@@ -12,7 +12,6 @@ namespace Microsoft.SharePoint
 
         public Guid ID { get; private set; }
         public string Title { get; set; }
-        public string Description { get; set; }
         public uint Language { get; set; }
         public SPSite Site { get; private set; }
         public SPWeb ParentWeb { get; private set; }

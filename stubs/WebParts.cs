@@ -10,9 +10,8 @@ namespace System.Web.UI.WebControls.WebParts
 {
     public class WebPartDisplayMode
     {
-        public string Name { get; private set; }
 
-        internal WebPartDisplayMode(string name) { Name = name; }
+        internal WebPartDisplayMode() { }
     }
 
     /// <summary>
@@ -21,8 +20,8 @@ namespace System.Web.UI.WebControls.WebParts
     /// </summary>
     public class WebPartManager : Control
     {
-        public static readonly WebPartDisplayMode BrowseDisplayMode = new WebPartDisplayMode("Browse");
-        public static readonly WebPartDisplayMode EditDisplayMode = new WebPartDisplayMode("Edit");
+        public static readonly WebPartDisplayMode BrowseDisplayMode = new WebPartDisplayMode();
+        public static readonly WebPartDisplayMode EditDisplayMode = new WebPartDisplayMode();
 
         private static readonly Dictionary<string, Dictionary<string, object>> Personalization = new Dictionary<string, Dictionary<string, object>>();
 
@@ -186,8 +185,6 @@ namespace Microsoft.SharePoint.WebPartPages
 
     public class WebPart : System.Web.UI.WebControls.WebParts.WebPart
     {
-        private bool saveProperties;
-
         /// <summary>The part's real child controls: Mono's Part hides them behind a collection that is neither rendered nor run.</summary>
         public override ControlCollection Controls { get { return ((Control)this).Controls; } }
 
@@ -197,10 +194,8 @@ namespace Microsoft.SharePoint.WebPartPages
         /// <summary>Setting it keeps the part's Personalizable properties through the page's WebPartManager.</summary>
         public bool SaveProperties
         {
-            get { return saveProperties; }
             set
             {
-                saveProperties = value;
                 if (value) WebPartManager.GetCurrentWebPartManager(Page).SavePersonalization(this);
             }
         }

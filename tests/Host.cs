@@ -18,7 +18,7 @@ namespace SharePoint.Tests
             return ExampleFarm.Create(Paths.Root, CentralAdministrationPort, ContentPort, CurrentUser);
         }
 
-        public static SPWeb TeamSite { get { return SPFarm.Local.GetWebApplication(ContentPort).Sites[0].RootWeb; } }
+        public static SPWeb TeamSite { get { return new SPSite(SPFarm.Local.GetWebApplication(ContentPort).Url).RootWeb; } }
 
         /// <summary>Makes the URL the current HTTP request's, so that SPContext.Current points at it.</summary>
         public static void Request(string url)

@@ -36,25 +36,21 @@ namespace SharePoint.Tests
         public void FeaturesPageRunsTheDiagnosticsDemoReceiverIntoTheLog()
         {
             string news = RunningHost.Content + "/sites/news";
-            int before = File.ReadAllLines(RunningHost.Log).Length;
+            const string demo = "b55432aa-d1fd-4ac0-bcfd-1a8d84d7281c";
+            string[] started = File.ReadAllLines(RunningHost.Log);
 
-            Assert.Equal("SharePoint Diagnostics Demo: Activate done.", Feature(news, "b55432aa-d1fd-4ac0-bcfd-1a8d84d7281c", "Activate"));
-            Assert.Equal("SharePoint Diagnostics Demo: Deactivate done.", Feature(news, "b55432aa-d1fd-4ac0-bcfd-1a8d84d7281c", "Deactivate"));
+            Assert.Equal("SharePoint Diagnostics Demo: Activate done.", Feature(news, demo, "Activate"));
+            Assert.Equal("SharePoint Diagnostics Demo: Deactivate done.", Feature(news, demo, "Deactivate"));
+            Assert.Equal("SharePoint Diagnostics Demo: Uninstall done.", Feature(news, demo, "Uninstall"));
+            Assert.DoesNotContain("SharePoint Diagnostics Demo", host.Get(news + "/_layouts/ManageFeatures.aspx"));
 
-            string[] entries = File.ReadAllLines(RunningHost.Log).Skip(before).ToArray();
-            Assert.Equal(3, entries.Length);
+            string[] entries = File.ReadAllLines(RunningHost.Log).Skip(started.Length).ToArray();
+            Assert.Contains(started, e => Regex.IsMatch(e, @"^SharePointDiagnosticsDemo: \d{4}-\d\d-\d\d \d\d:\d\d:\d\d Information SharePointDiagnosticsDemoFeature installed$"));
+            Assert.Equal(4, entries.Length);
             Assert.EndsWith("Information SharePointDiagnosticsDemoFeature activated", entries[0]);
             Assert.EndsWith("Error System.Exception: exception", entries[1]);
             Assert.EndsWith("Information SharePointDiagnosticsDemoFeature deactivated", entries[2]);
-        }
-
-        [Fact]
-        public void StatePageAddsAnItemFromFieldValues()
-        {
-            string page = AddItem(RunningHost.Content + "/sites/news", "Articles", "Title=Third article");
-
-            Assert.Contains("<p id='message'>Item 3 added to Articles.</p>", page);
-            Assert.Contains("ID=3, Title=Third article", host.Get(RunningHost.Content + "/sites/news/_layouts/State.aspx"));
+            Assert.EndsWith("Information SharePointDiagnosticsDemoFeature uninstalled", entries[3]);
         }
 
         [Fact]

@@ -15,10 +15,5 @@ namespace SharePoint.Tests
         {
             return Path.GetDirectoryName(file);
         }
-
-        public static string Feature(string part, string feature)
-        {
-            return Path.Combine(Root, part, "FEATURES", feature, "Feature.xml");
-        }
     }
 }

@@ -153,7 +153,7 @@ namespace SharePoint.Tests
             Apply(empty, string.Format(definitions, ""));
 
             Assert.True(copied.HasUniqueRoleDefinitions);
-            Assert.Equal(web.RoleDefinitions.Count + 1, copied.RoleDefinitions.Count);
+            Assert.Equal(web.RoleDefinitions.Cast<SPRoleDefinition>().Count() + 1, copied.RoleDefinitions.Cast<SPRoleDefinition>().Count());
             Assert.Equal(new[] { "Full Control" }, Bindings(copied, "Team Site Owners"));
             Assert.Equal(new[] { "Own" }, empty.RoleDefinitions.Cast<SPRoleDefinition>().Select(d => d.Name));
             Assert.Empty(Members(empty));

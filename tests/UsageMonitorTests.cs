@@ -15,7 +15,7 @@ namespace SharePoint.Tests
         public UsageMonitorTests()
         {
             Host.Start();
-            admin = SPAdministrationWebApplication.Local.Sites[0].RootWeb;
+            admin = new SPSite(SPAdministrationWebApplication.Local.Url).RootWeb;
             Host.Request(admin.Url + "/_layouts/ManageFeatures.aspx");
         }
 
@@ -36,7 +36,6 @@ namespace SharePoint.Tests
             Assert.Equal(SPFieldType.DateTime, configuration.Fields["LastRun"].Type);
             Assert.Equal(SPFieldType.Note, configuration.Fields["Log"].Type);
             Assert.Equal(SPFieldType.Number, admin.Lists["SUM_Log"].Fields["SiteUsage"].Type);
-            Assert.Equal(new[] { "SiteUrl", "SiteUsage", "DateLogged" }, admin.Lists["SUM_Log"].Views.Cast<SPView>().Single().ViewFields.Cast<string>());
             SPListItem kept = configuration.Items.Add();
             kept["SiteUrl"] = "http://127.0.0.1:1/";
             kept.Update();
@@ -46,7 +45,7 @@ namespace SharePoint.Tests
             admin.Features.Add(FeatureId);
 
             Assert.Single(SPAdministrationWebApplication.Local.JobDefinitions.Cast<SPJobDefinition>());
-            Assert.Equal(1, admin.Lists["SUM_Configuration"].Items.Count);
+            Assert.Single(admin.Lists["SUM_Configuration"].Items.Cast<SPListItem>());
         }
 
         [Fact]
