@@ -44,7 +44,7 @@ namespace Microsoft.SharePoint
         public Guid Add(string title, string description, SPListTemplateType templateType)
         {
             if (this[title] != null) throw new SPException("A list, survey, discussion board, or document library with the specified title already exists in this Web site.");
-            SPList list = new SPList(web, title, description, templateType);
+            SPList list = new SPList(web, title, templateType);
             items.Add(list);
             return list.ID;
         }
@@ -59,7 +59,6 @@ namespace Microsoft.SharePoint
 
         public Guid ID { get; private set; }
         public string Title { get; set; }
-        public string Description { set { } }
         public bool Hidden { get; set; }
         public bool ForceCheckout { get; set; }
         public SPListTemplateType BaseTemplate { get; private set; }
@@ -70,28 +69,27 @@ namespace Microsoft.SharePoint
         public SPViewCollection Views { get; private set; }
         public DateTime LastItemModifiedDate { get; internal set; }
 
-        internal SPList(SPWeb web, string title, string description, SPListTemplateType templateType)
+        internal SPList(SPWeb web, string title, SPListTemplateType templateType)
         {
             ID = Guid.NewGuid();
             ParentWeb = web;
             Title = title;
-            Description = description;
             BaseTemplate = templateType;
             LastItemModifiedDate = DateTime.Now;
             string urlName = templateType == SPListTemplateType.WebPartCatalog ? "_catalogs/wp"
                 : templateType == SPListTemplateType.DocumentLibrary ? title : "Lists/" + title.Replace(" ", "");
             RootFolder = new SPFolder(this, null, urlName);
-            Fields = new SPFieldCollection(this);
+            Fields = new SPFieldCollection();
             Fields.Add("ID", SPFieldType.Counter, false);
-            Fields.Add(new SPField(this, "Title", "Title", SPFieldType.Text) { Id = SPBuiltInFieldId.Title });
+            Fields.Add(new SPField("Title", "Title", SPFieldType.Text) { Id = SPBuiltInFieldId.Title });
             Fields.Add("Created", SPFieldType.DateTime, false);
             Fields.Add("Modified", SPFieldType.DateTime, false);
             ContentTypes = new SPContentTypeCollection();
             ContentTypes.Add(new SPContentType(new SPContentTypeId("0x01"), ContentTypes, "Item"));
             if (templateType != SPListTemplateType.GenericList)
             {
-                Fields.Add(new SPField(this, "Name", "FileLeafRef", SPFieldType.File));
-                Fields.Add(new SPField(this, "Name (linked to document)", "LinkFilename", SPFieldType.Computed));
+                Fields.Add(new SPField("Name", "FileLeafRef", SPFieldType.File));
+                Fields.Add(new SPField("Name (linked to document)", "LinkFilename", SPFieldType.Computed));
                 ContentTypes.Add(new SPContentType(new SPContentTypeId("0x0101"), ContentTypes, "Document"));
             }
             Views = new SPViewCollection();
@@ -225,7 +223,7 @@ namespace Microsoft.SharePoint
         public string StaticName { get { return InternalName; } }
         public SPFieldType Type { get; private set; }
 
-        internal SPField(SPList list, string title, string internalName, SPFieldType type)
+        internal SPField(string title, string internalName, SPFieldType type)
         {
             Id = Guid.NewGuid();
             Title = title;
@@ -256,20 +254,17 @@ namespace Microsoft.SharePoint
 
     public class SPFieldText : SPField
     {
-        internal SPFieldText(SPList list, string title, string internalName) : base(list, title, internalName, SPFieldType.Text) { }
+        internal SPFieldText(string title, string internalName) : base(title, internalName, SPFieldType.Text) { }
     }
 
     public class SPFieldLookup : SPField
     {
-        internal SPFieldLookup(SPList list, string title, string internalName) : base(list, title, internalName, SPFieldType.Lookup) { }
+        internal SPFieldLookup(string title, string internalName) : base(title, internalName, SPFieldType.Lookup) { }
     }
 
     public class SPFieldCollection : IEnumerable
     {
-        private readonly SPList list;
         private readonly List<SPField> items = new List<SPField>();
-
-        internal SPFieldCollection(SPList list) { this.list = list; }
 
         /// <summary>The field with that display or internal name; throws where there is none.</summary>
         public SPField this[string displayName]
@@ -296,14 +291,14 @@ namespace Microsoft.SharePoint
         public string Add(string strDisplayName, SPFieldType type, bool bRequired)
         {
             string internalName = strDisplayName.Replace(" ", "_x0020_");
-            SPField field = type == SPFieldType.Text ? new SPFieldText(list, strDisplayName, internalName)
-                : new SPField(list, strDisplayName, internalName, type);
+            SPField field = type == SPFieldType.Text ? new SPFieldText(strDisplayName, internalName)
+                : new SPField(strDisplayName, internalName, type);
             return Add(field);
         }
 
         public string AddLookup(string displayName, Guid lookupListId, bool bRequired)
         {
-            return Add(new SPFieldLookup(list, displayName, displayName.Replace(" ", "_x0020_")));
+            return Add(new SPFieldLookup(displayName, displayName.Replace(" ", "_x0020_")));
         }
 
         internal string Add(SPField field)
