@@ -94,8 +94,10 @@ namespace SharePoint.Tests
         [Fact]
         public void GroupWithoutOwnerIsNotCreatedButTheOthersAre()
         {
-            Apply(web, "<Template Name='T'><Principals><Groups><Group Name='Orphans' /><Group Name='Owned'><Owner Name='Team Site Owners' /></Group>"
-                + "</Groups></Principals></Template>");
+            Exception error = Assert.Throws<Exception>(() => Apply(web, "<Template Name='T'><Principals><Groups><Group Name='Orphans' /><Group Name='Owned'><Owner Name='Team Site Owners' /></Group>"
+                + "</Groups></Principals></Template>"));
+
+            Assert.Equal("No owner is specified to create group Orphans!", error.Message);
 
             Assert.Throws<SPException>(() => web.SiteGroups["Orphans"]);
             Assert.Equal("Team Site Owners", web.SiteGroups["Owned"].Owner.Name);
@@ -113,7 +115,7 @@ namespace SharePoint.Tests
             Apply(web, string.Format(assign, ""));
             Assert.Equal(new[] { "Read" }, Bindings(web, "Team Site Members"));
 
-            Apply(web, string.Format(assign.Replace("Name='Read'", "Name='Design'"), " Merge='1'"));
+            Assert.Throws<FormatException>(() => Apply(web, string.Format(assign.Replace("Name='Read'", "Name='Design'"), " Merge='1'")));
             Assert.Equal(new[] { "Read" }, Bindings(web, "Team Site Members"));
         }
 
@@ -186,9 +188,11 @@ namespace SharePoint.Tests
         public void UnknownPredefinedNameStopsTheAssignment()
         {
             SPWeb sub = web.Webs.Add("sub");
-            Apply(sub, "<Template Name='T'><Topology><Web><RoleAssignments><RoleAssignment Member='Team Site Visitors' Type='SiteGroup'>"
+            Exception error = Assert.Throws<Exception>(() => Apply(sub, "<Template Name='T'><Topology><Web><RoleAssignments><RoleAssignment Member='Team Site Visitors' Type='SiteGroup'>"
                 + "<RoleDefinitionBindings><RoleDefinition Predefined='Reader' PredefinedBase='ParentWeb' /></RoleDefinitionBindings></RoleAssignment>"
-                + "</RoleAssignments></Web></Topology></Template>");
+                + "</RoleAssignments></Web></Topology></Template>"));
+
+            Assert.Equal("Could not find role definition Reader in ParentWeb", error.Message);
 
             Assert.True(sub.HasUniqueRoleAssignments);
             Assert.Empty(Members(sub));

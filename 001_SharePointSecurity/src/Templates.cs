@@ -13,6 +13,7 @@ namespace SharePoint.Security
     /// <summary>
     /// Zero means unset; the getter then falls back to the invariant culture's LCID.
     /// </summary>
+    [ThreadStatic]
     private static uint _lcid=0;
     private static uint LCID
     {
@@ -25,6 +26,7 @@ namespace SharePoint.Security
       }
       set { _lcid = value; }
     }
+    [ThreadStatic]
     private static XmlNamespaceManager ns;
 
     /// <summary>
@@ -71,8 +73,8 @@ namespace SharePoint.Security
         {
           using (SPWeb elevatedWeb = site.OpenWeb(web.ID))
           {
-            // ns is static and is rebuilt on every call. All helpers below resolve the "p" prefix
-            // through it, so they work only inside this call and assume the template root's
+            // ns is static per thread and is rebuilt on every call. All helpers below resolve the "p"
+            // prefix through it, so they work only inside this call and assume the template root's
             // namespace.
             ns = new XmlNamespaceManager(new NameTable());
             ns.AddNamespace("p", schema.DocumentElement.NamespaceURI);
@@ -89,21 +91,22 @@ namespace SharePoint.Security
               if (root == null)
                 throw new Exception(string.Format("Missing template {0}", template));
             }
-            // Stored in the static LCID so LocalizedValue resolves resource strings in the web's
-            // language for the rest of this run.
+            // Stored in the thread's static LCID so LocalizedValue resolves resource strings in the
+            // web's language for the rest of this run.
             LCID = elevatedWeb.Language;
+            Exception error = null;
 
             XmlNode node = schema.SelectSingleNode(string.Format("/p:Security/p:Template[@Name=\"{0}\"]/p:Principals", template), ns);
             if (node != null)
             {
               // A failure while applying principals is caught here so that the topology section
-              // below still runs.
+              // below still runs; it is thrown once the topology is applied.
               try
               {
                 ApplyPrincipals(elevatedWeb, node);
               }
               catch (Exception ex)
-              { }
+              { error = ex; }
 
             }
 
@@ -115,8 +118,10 @@ namespace SharePoint.Security
                 ApplyTopology(elevatedWeb, node);
               }
               catch (Exception ex)
-              { }
+              { if (error == null) error = ex; }
             }
+            if (error != null)
+              throw error;
           }
         }
       });
@@ -269,6 +274,7 @@ namespace SharePoint.Security
       }
 
       XmlNodeList groups = definition.SelectNodes("./p:Groups/p:Group", ns);
+      Exception groupError = null;
       if (groups != null && groups.Count > 0)
       {
         foreach (XmlNode group in groups)
@@ -294,7 +300,7 @@ namespace SharePoint.Security
             }
           }
           // Errors for one group are caught so that the remaining groups and the removals still
-          // run.
+          // run; the first is thrown after them.
           try
           {
             string groupName = LocalizedValue(group.Attributes, "Name");
@@ -352,9 +358,11 @@ namespace SharePoint.Security
             if (group.Attributes["RequestToJoinLeaveEmailSetting"] != null)
               grp.RequestToJoinLeaveEmailSetting = (
                 group.Attributes["RequestToJoinLeaveEmailSetting"].Value);
+            grp.Update();
           }
           catch (Exception ex)
           {
+            if (groupError == null) groupError = ex;
           }
 
         }
@@ -377,6 +385,8 @@ namespace SharePoint.Security
           }
         }
       }
+      if (groupError != null)
+        throw groupError;
     }
     private static SPUser ApplyUserNode(SPWeb web, XmlNode definition)
     {
@@ -395,6 +405,7 @@ namespace SharePoint.Security
         user.Email = email;
       if (!string.IsNullOrEmpty(notes))
         user.Notes = notes;
+      user.Update();
       return user;
     }
 
@@ -781,7 +792,7 @@ namespace SharePoint.Security
               SPRoleAssignmentCollection roleassignments = baseObject.RoleAssignments;
               foreach (SPRoleAssignment roleassignment in roleassignments)
               {
-                if (roleassignment.Member is SPGroup && (groupType == "Group" || groupType == "*"))
+                if (roleassignment.Member is SPGroup && (groupType == "Group" || groupType == "SiteGroup" || groupType == "*"))
                   securable.RoleAssignments.Remove(roleassignment.Member);
                 if (roleassignment.Member is SPUser && (groupType == "User" || groupType == "*"))
                   securable.RoleAssignments.Remove(roleassignment.Member);
@@ -953,9 +964,11 @@ namespace SharePoint.Security
             }
           }
           // Only a new assignment that still has bindings after the removals is added; an
-          // assignment with nothing left is not added.
+          // assignment with nothing left is not added. One edited in place is updated.
           if(assignment.Parent!=securable && assignment.RoleDefinitionBindings.Count>0)
             securable.RoleAssignments.Add(assignment);
+          else if (assignment.Parent == securable)
+            assignment.Update();
         }
       }
       else
