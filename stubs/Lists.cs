@@ -29,21 +29,37 @@ namespace Microsoft.SharePoint
 
         internal SPListCollection(SPWeb web) { this.web = web; }
 
-        /// <summary>The list with that title, or null.</summary>
+        /// <summary>Throws where no list has that title.</summary>
         public SPList this[string title]
         {
-            get { return items.FirstOrDefault(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase)); }
+            get
+            {
+                SPList list = TryGetList(title);
+                if (list == null) throw new ArgumentException("List '" + title + "' does not exist at site with URL '" + web.Url + "'.");
+                return list;
+            }
         }
 
-        /// <summary>The list with that id, or null.</summary>
+        /// <summary>Throws where no list has that id.</summary>
         public SPList this[Guid id]
         {
-            get { return items.FirstOrDefault(l => l.ID == id); }
+            get
+            {
+                SPList list = items.FirstOrDefault(l => l.ID == id);
+                if (list == null) throw new SPException("List does not exist.");
+                return list;
+            }
+        }
+
+        /// <summary>The list with that title, or null.</summary>
+        public SPList TryGetList(string title)
+        {
+            return items.FirstOrDefault(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase));
         }
 
         public Guid Add(string title, string description, SPListTemplateType templateType)
         {
-            if (this[title] != null) throw new SPException("A list, survey, discussion board, or document library with the specified title already exists in this Web site.");
+            if (TryGetList(title) != null) throw new SPException("A list, survey, discussion board, or document library with the specified title already exists in this Web site.");
             SPList list = new SPList(web, title, templateType);
             items.Add(list);
             return list.ID;

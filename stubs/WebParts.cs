@@ -93,7 +93,8 @@ namespace System.Web.UI.WebControls.WebParts
     /// <summary>
     /// In edit mode, shows each web part's editor parts (IWebEditable.CreateEditorParts) and, as a property grid, the
     /// WebBrowsable properties of its WebBrowsableObject under their display names. SyncChanges runs before they
-    /// render; the OK button sets the grid's values, then calls ApplyChanges, and keeps the parts' properties.
+    /// render; the OK button sets the grid's values, then calls ApplyChanges, keeps the parts' properties and, where
+    /// every editor part applied, closes edit mode (back to the page's view).
     /// </summary>
     public class EditorZone : Control, INamingContainer
     {
@@ -139,8 +140,10 @@ namespace System.Web.UI.WebControls.WebParts
                         : ComponentModel.TypeDescriptor.GetConverter(input.Item1.PropertyType).ConvertFromInvariantString(text.Text);
                     if (value != null) input.Item1.SetValue(input.Item3, value, null);
                 }
-                foreach (EditorPart editorPart in editorParts.Keys) editorPart.ApplyChanges();
+                bool applied = true;
+                foreach (EditorPart editorPart in editorParts.Keys) applied &= editorPart.ApplyChanges();
                 foreach (WebPart part in parts) manager.SavePersonalization(part);
+                if (applied) Page.Response.Redirect(Page.Request.RawUrl.Split('?')[0]);
             };
             Controls.Add(ok);
         }

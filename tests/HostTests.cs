@@ -61,11 +61,16 @@ namespace SharePoint.Tests
             string view = RunningHost.Content + "/WebParts.aspx?ArticleId=1";
             string comments = ListId(RunningHost.Content, "Comments");
             string list = "EditorZone$Comments_settingseditorPart$ctl00=";
+            const string missingId = "0f8fad5b-d9cb-469d-a8c4-6c6f4f0c8e6a";
 
             Assert.Equal(new[] { "0", comments }, Regex.Matches(host.Get(edit), "<option (?:selected=\"selected\" )?value=\"([^\"]*)\">(?:Not selected|Comments)<")
                 .Cast<Match>().Select(m => m.Groups[1].Value));
-            host.Submit(edit, "EditorZone$OK", list + "0", "EditorZone$Comments_CommentsListName=Missing", "EditorZone$Comments_QueryParameterName=ArticleId");
-            Assert.Contains("List with name 'Missing' not found.", host.Get(view));
+            foreach (string[] missing in new[] { new[] { "Q&A", "name &#39;Q&amp;A&#39;" }, new[] { missingId, "id &#39;" + missingId + "&#39;" },
+                new[] { "Archive " + missingId, "name &#39;Archive " + missingId + "&#39;" } })
+            {
+                host.Submit(edit, "EditorZone$OK", list + "0", "EditorZone$Comments_CommentsListName=" + missing[0], "EditorZone$Comments_QueryParameterName=ArticleId");
+                Assert.Contains("List with " + missing[1] + " not found.", host.Get(view));
+            }
             host.Submit(edit, "EditorZone$OK", list + "0", "EditorZone$Comments_CommentsListName=Articles", "EditorZone$Comments_CommentsTextFieldName=CommentText");
             Assert.Contains("No CommentText field found.", host.Get(view));
             host.Submit(edit, "EditorZone$OK", list + comments, "EditorZone$Comments_QueryParameterName=");
@@ -99,6 +104,8 @@ namespace SharePoint.Tests
             Assert.Contains("xsltemplate: {\"Title\":\"news.xsl\",\"Xsl\":\"&lt;b/&gt;\"}", host.Get(news + "/WebParts.aspx"));
             Assert.Contains("Style Library/Jalvaza/JalvazaDataView/XSL/news.xsl: Published<", host.Get(news + "/_layouts/State.aspx"));
             Assert.Contains("<span style=\"color:Red;\">Please specify XSL data (name is required)</span>", host.Submit(edit, "EditorZone$OK", xsl));
+            Assert.Contains("Error while saveing XSL template to style library: A file with the name Style Library/Jalvaza/JalvazaDataView/XSL/News.xsl already exists.",
+                host.Submit(edit, "EditorZone$OK", xsl + "{\"Title\":\"News\",\"Xsl\":\"<c/>\"}"));
         }
 
         [Fact]

@@ -61,9 +61,10 @@ namespace SharePoint.Jalvaza.Sandbox.CommentsWebPart
             if (!(WebPartToEdit is CommentsWebPart)) return;
             var webPart = (CommentsWebPart)WebPartToEdit;
 
-            // The stored value is the list ID string written by ApplyChanges, so it matches an
-            // item value in the drop-down.
-            _ddlLists.SelectedValue = webPart.CommentsListName;
+            // The value ApplyChanges stores is a list ID string, which matches an item value in the
+            // drop-down; a list title set through the tool pane matches none and is not selected.
+            if (_ddlLists.Items.FindByValue(webPart.CommentsListName) != null)
+                _ddlLists.SelectedValue = webPart.CommentsListName;
         }
 
         private IEnumerable<System.Web.UI.WebControls.ListItem> GetCommentsList()

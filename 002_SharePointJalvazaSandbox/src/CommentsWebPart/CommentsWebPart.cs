@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Text;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
@@ -112,7 +113,7 @@ namespace SharePoint.Jalvaza.Sandbox.CommentsWebPart
             }
             catch (Exception ex)
             {
-                writer.Write(string.Format("{0}", ex.Message));
+                writer.Write(string.Format("{0}", HttpUtility.HtmlEncode(ex.Message)));
                 return;
             }
             string queryParamValue = Convert.ToString(this.Page.Request.QueryString[QueryParameterName]);
@@ -157,7 +158,7 @@ namespace SharePoint.Jalvaza.Sandbox.CommentsWebPart
             SPList commentsList;
             if (IsGuid(CommentsListName))
             {
-                commentsList = web.Lists[new Guid(CommentsListName)];
+                commentsList = web.Lists.Cast<SPList>().FirstOrDefault(list => list.ID == new Guid(CommentsListName));
                 if (commentsList == null)
                 {
                     throw new Exception(string.Format(Properties.CommentsWebPartListIdNotFoundMessage, CommentsListName));
@@ -165,7 +166,7 @@ namespace SharePoint.Jalvaza.Sandbox.CommentsWebPart
             }
             else
             {
-                commentsList = web.Lists[CommentsListName];
+                commentsList = web.Lists.TryGetList(CommentsListName);
                 if (commentsList == null)
                 {
                     throw new Exception(string.Format(Properties.CommentsWebPartListNotFoundMessage, CommentsListName));
@@ -207,7 +208,7 @@ namespace SharePoint.Jalvaza.Sandbox.CommentsWebPart
                 SPList articleList;
                 if (IsGuid(ArticleListName))
                 {
-                    articleList = web.Lists[new Guid(ArticleListName)];
+                    articleList = web.Lists.Cast<SPList>().FirstOrDefault(list => list.ID == new Guid(ArticleListName));
                     if (articleList == null)
                     {
                         throw new Exception(string.Format(Properties.CommentsWebPartParentListIdNotFoundMessage, ArticleListName));
@@ -215,7 +216,7 @@ namespace SharePoint.Jalvaza.Sandbox.CommentsWebPart
                 }
                 else
                 {
-                    articleList = web.Lists[ArticleListName];
+                    articleList = web.Lists.TryGetList(ArticleListName);
                     if (articleList == null)
                     {
                         throw new Exception(string.Format(Properties.CommentsWebPartParentListNotFoundMessage, ArticleListName));
@@ -265,7 +266,7 @@ namespace SharePoint.Jalvaza.Sandbox.CommentsWebPart
             {
                 return false;
             }
-            Regex regex = new Regex("[a-fA-F0-9]{8}(-[a-fA-F0-9]{4}){3}-[a-fA-F0-9]{12}");
+            Regex regex = new Regex("^[a-fA-F0-9]{8}(-[a-fA-F0-9]{4}){3}-[a-fA-F0-9]{12}$");
             return regex.IsMatch(stringValue);
         }
 

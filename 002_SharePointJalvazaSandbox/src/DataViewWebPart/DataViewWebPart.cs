@@ -207,8 +207,8 @@ namespace SharePoint.Jalvaza.Sandbox.DataViewWebPart
                         string modifiedString = file.TimeLastModified.ToString(CultureInfo.InvariantCulture);
                         if (XslSourceLastModified != modifiedString)
                         {
-                            XslSourceLastModified = modifiedString;
                             XslSourceData = GetFileData(file).Replace(Environment.NewLine, "").Replace("\n", "");
+                            XslSourceLastModified = modifiedString;
                             SetPersonalizationDirty();
                         }
                     }
@@ -233,7 +233,7 @@ namespace SharePoint.Jalvaza.Sandbox.DataViewWebPart
             }
             catch
             {
-                return string.Empty;
+                throw;
             }
         }
     }

@@ -127,7 +127,7 @@ namespace SharePoint.Jalvaza.Sandbox.DataViewWebPart
             catch (Exception ex)
             {
                 _lblError.Text = string.Format("Error while saveing XSL template to style library: {0}", ex.Message);
-                return true;
+                return false;
             }
 
             // Clears any error message left from an earlier failed save.
