@@ -132,16 +132,18 @@ namespace SharePoint.Tests
         public void UsageWebPartSavesTheChosenSiteAndShowsTheChart()
         {
             Feature(RunningHost.Admin, UsageMonitorId, "Activate");
-            string site = RunningHost.Content + "/sites/news";
+            string site = RunningHost.Content;
+            AddItem(RunningHost.Admin, "SUM_Configuration", "SiteUrl=" + site + "/sites/news");
             AddItem(RunningHost.Admin, "SUM_Configuration", "SiteUrl=" + site);
             string edit = RunningHost.Content + "/WebParts.aspx?DisplayMode=Design";
 
-            Assert.Matches("<option (selected=\"selected\" )?value=\"" + site + "\">", host.Get(edit));
+            Assert.Contains("<option value=\"" + site + "\">", host.Get(edit));
             host.Submit(edit, "SiteDiskUsage$ctl00$btnSave", "SiteDiskUsage$ctl00$ddlSiteCollections=" + site, "SiteDiskUsage$ctl00$txtLineColor=00FF00");
+            Assert.Contains("<option selected=\"selected\" value=\"" + site + "\">", host.Get(edit));
 
             string view = host.Get(RunningHost.Content + "/WebParts.aspx");
             Assert.Contains("href=\"" + site + "\">" + site + "</a>", view);
-            Assert.Equal(30, Regex.Matches(view, "<set name='\\d+' value='[0-9.E-]+' hoverText='\\d+/\\d+' alpha='\\d+' color='00FF00' showName='1' />").Count);
+            Assert.Equal(30, Regex.Matches(view, "&lt;set name=&#39;\\d+&#39; value=&#39;[0-9.E-]+&#39; hoverText=&#39;\\d+/\\d+&#39; alpha=&#39;\\d+&#39; color=&#39;00FF00&#39; showName=&#39;1&#39; />").Count);
             Assert.Matches("lblCurrentSiteUsage\">[0-9.]+<", view);
             Assert.Matches("lblDifSiteUsagePercent\">[0-9.]+<", view);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Web;
 
 namespace SharePoint.UsageMonitor
 {    
@@ -35,9 +36,9 @@ namespace SharePoint.UsageMonitor
         public List<ChartData> Data = new List<ChartData>();
 
         /// <summary>
-        /// The chart XML is placed in the FlashVars value after "&amp;dataXML=", so a double quote
-        /// or ampersand in any caption or data name changes the markup. The chart width and height
-        /// are passed both as object attributes and as query values of the movie URL.
+        /// The chart XML is placed, attribute-encoded, in the FlashVars value after "&amp;dataXML=",
+        /// so a double quote or ampersand in a caption or data name stays text. The chart width and
+        /// height are passed both as object attributes and as query values of the movie URL.
         /// </summary>
         public string ToHTML()
         {
@@ -49,7 +50,7 @@ namespace SharePoint.UsageMonitor
                     "codebase=\"http://download.macromedia.com/pub/shockwave/cabs/flash/swflash.cab#version=6,0,0,0\" " +
                     "width=\"" + Width + "\" height=\"" + Height + "\" id=\"OBJECT1\"> " +
                     "<param name=\"movie\" value=\"../_layouts/SharePoint.UsageMonitor/Charts/FCF_Line.swf?chartWidth=" + Width + "&chartHeight=" + Height + "\" /> " +
-                    "<param name=\"FlashVars\" value=\"&dataXML=" + ToXML() + "\"> " +
+                    "<param name=\"FlashVars\" value=\"&dataXML=" + HttpUtility.HtmlAttributeEncode(ToXML()) + "\"> " +
                     "<param name=\"quality\" value=\"high\" />" +
                     " </object>");
 

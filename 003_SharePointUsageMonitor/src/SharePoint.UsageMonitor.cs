@@ -334,7 +334,8 @@ namespace SharePoint.UsageMonitor
                         }
 
                         // Preselects the saved site when it is among the listed items.
-                        ddlSiteCollections.SelectedValue = siteUrl;
+                        if (ddlSiteCollections.Items.FindByValue(webpart.SiteUrl) != null)
+                            ddlSiteCollections.SelectedValue = webpart.SiteUrl;
                     }
                 }
                 });
