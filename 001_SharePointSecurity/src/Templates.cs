@@ -172,9 +172,9 @@ namespace SharePoint.Security
       XmlNode roleDefinitionsNode = definition.SelectSingleNode("./p:Web/p:RoleDefinitions", ns);
       if (roleDefinitionsNode != null)
         ApplyRoleDefinitions(web, roleDefinitionsNode);
-      XmlNode roleAssignmentsSecuable = definition.SelectSingleNode("./p:Web/p:RoleAssignments", ns);
-      if (roleAssignmentsSecuable != null)
-        ApplyRoleAssignments(web, web, roleAssignmentsSecuable);
+      XmlNode roleAssignmentsNode = definition.SelectSingleNode("./p:Web/p:RoleAssignments", ns);
+      if (roleAssignmentsNode != null)
+        ApplyRoleAssignments(web, web, roleAssignmentsNode);
 
       XmlNodeList lists = definition.SelectNodes("./p:Web/p:Lists/p:List", ns);
       if (lists != null && lists.Count > 0)
@@ -205,14 +205,14 @@ namespace SharePoint.Security
           {
             foreach (XmlNode query in queries)
             {
-              SPQuery qq = new SPQuery();
+              SPQuery spQuery = new SPQuery();
               // Every Query must have a CAML child. An empty query is skipped rather than run, so
               // it never selects the whole list.
-              string q = query.SelectSingleNode("./p:CAML", ns).InnerXml;
-              if (!string.IsNullOrEmpty(q))
+              string caml = query.SelectSingleNode("./p:CAML", ns).InnerXml;
+              if (!string.IsNullOrEmpty(caml))
               {
-                qq.Query = q;
-                SPListItemCollection listItems = splist.GetItems(qq);
+                spQuery.Query = caml;
+                SPListItemCollection listItems = splist.GetItems(spQuery);
                 roleAssignments = query.SelectSingleNode("./p:RoleAssignments", ns);
                 if (roleAssignments != null)
                 {
@@ -242,9 +242,9 @@ namespace SharePoint.Security
           string groupType = association.Attributes["Type"] == null ? "SiteGroup" : association.Attributes["Type"].Value;
           SPGroup group;
           if (groupType == "SiteGroup")
-            group = web.SiteGroups[groupName] as SPGroup;
+            group = web.SiteGroups[groupName];
           else
-            group = web.Groups[groupName] as SPGroup;
+            group = web.Groups[groupName];
           AssignPrincipalAsAssociated(web, group, associateAs);
         }
       }
@@ -254,9 +254,8 @@ namespace SharePoint.Security
       XmlNodeList users = definition.SelectNodes("./p:Users/p:User", ns);
       if (users != null && users.Count > 0)
       {
-        foreach (object obj in users)
+        foreach (XmlNode user in users)
         {
-          XmlNode user = (XmlNode)obj;
           ApplyUserNode(web, user);
         }
       }
@@ -264,9 +263,8 @@ namespace SharePoint.Security
       XmlNodeList usersToRemove = definition.SelectNodes("./p:Users/p:Remove", ns);
       if (usersToRemove != null && usersToRemove.Count > 0)
       {
-        foreach (object obj in usersToRemove)
+        foreach (XmlNode user in usersToRemove)
         {
-          XmlNode user = (XmlNode)obj;
           string loginName = LocalizedValue(user.Attributes, "LoginName");
           if (!string.IsNullOrEmpty(loginName))
             web.Users.Remove(loginName);
@@ -327,9 +325,8 @@ namespace SharePoint.Security
             users = group.SelectNodes("./p:Users/p:User", ns);
             if (users != null && users.Count > 0)
             {
-              foreach (object obj in users)
+              foreach (XmlNode user in users)
               {
-                XmlNode user = (XmlNode)obj;
                 SPUser u = ApplyUserNode(web, user);
                 grp.AddUser(u);
               }
@@ -337,9 +334,8 @@ namespace SharePoint.Security
             usersToRemove = group.SelectNodes("./p:Users/p:Remove", ns);
             if (usersToRemove != null && usersToRemove.Count > 0)
             {
-              foreach (object obj in usersToRemove)
+              foreach (XmlNode user in usersToRemove)
               {
-                XmlNode user = (XmlNode)obj;
                 string loginName = LocalizedValue(user.Attributes, "LoginName");
                 if (!string.IsNullOrEmpty(loginName))
                   grp.RemoveUser(grp.Users[loginName]);
@@ -393,8 +389,8 @@ namespace SharePoint.Security
       string loginName = LocalizedValue(definition.Attributes, "LoginName");
       // The user is ensured on the root web as well as on this web. Name, Email and Notes are
       // changed only when they are non-empty.
-      SPUser user = web.Site.RootWeb.EnsureUser(loginName);
-      user = web.EnsureUser(loginName);
+      web.Site.RootWeb.EnsureUser(loginName);
+      SPUser user = web.EnsureUser(loginName);
       string name = LocalizedValue(definition.Attributes, "Name");
       string email = LocalizedValue(definition.Attributes, "Email");
       string notes = LocalizedValue(definition.Attributes, "Notes");
@@ -432,11 +428,11 @@ namespace SharePoint.Security
           // two copy flags are read only then.
           web.RoleDefinitions.BreakInheritance(copyParentRoleDef, copyParentRoleAssign);
         }
-        XmlNodeList defintions = definition.SelectNodes("./p:RoleDefinition", ns);
+        XmlNodeList definitions = definition.SelectNodes("./p:RoleDefinition", ns);
         SPRoleDefinition roleDefinition;
-        if (defintions != null && defintions.Count > 0)
+        if (definitions != null && definitions.Count > 0)
         {
-          foreach (XmlNode d in defintions)
+          foreach (XmlNode d in definitions)
           {
             // A Predefined entry starts from the named built-in definition in the chosen base web
             // and applies the XML attributes on top of it.
@@ -453,10 +449,10 @@ namespace SharePoint.Security
               AddRoleDefinition(web, roleDefinition);
           }
         }
-        XmlNodeList defintionsToRemove = definition.SelectNodes("./p:Remove", ns);
-        if (defintionsToRemove == null || defintionsToRemove.Count == 0)
+        XmlNodeList definitionsToRemove = definition.SelectNodes("./p:Remove", ns);
+        if (definitionsToRemove == null || definitionsToRemove.Count == 0)
           return;
-        foreach (XmlNode d in defintionsToRemove)
+        foreach (XmlNode d in definitionsToRemove)
         {
           if (d.Attributes["Predefined"] != null)
           {
@@ -574,8 +570,8 @@ namespace SharePoint.Security
             // Flips the bit only when its current state differs from the requested one, so XOR
             // acts as set or clear. Example: base 0b0110, attribute for bit 0b0010 set to false
             // gives 0b0100; set to true leaves 0b0110 as is.
-            if ((set && (basePermissionsValue & permission) == (UInt64)0) ||
-                (!set && (basePermissionsValue & permission) > (UInt64)0))
+            if ((set && (basePermissionsValue & permission) == 0) ||
+                (!set && (basePermissionsValue & permission) > 0))
               basePermissionsValue = (basePermissionsValue ^ permission);
           }
           catch (Exception ex)
@@ -662,21 +658,18 @@ namespace SharePoint.Security
           }
         }
         XmlNodeList assignments = definition.SelectNodes("./p:RoleAssignment", ns);
-        XmlNode roleassignment;
         if (assignments != null && assignments.Count > 0)
         {
-          foreach (object obj in assignments)
+          foreach (XmlNode roleassignment in assignments)
           {
-            roleassignment = (XmlNode)obj;
             AddRoleAssignment(roleassignment, web, securable);
           }
         }
         assignments = definition.SelectNodes("./p:Remove", ns);
         if (assignments != null && assignments.Count > 0)
         {
-          foreach (object obj in assignments)
+          foreach (XmlNode roleassignment in assignments)
           {
-            roleassignment = (XmlNode)obj;
             RemoveRoleAssignment(roleassignment, web, securable);
           }
         }
@@ -691,7 +684,7 @@ namespace SharePoint.Security
 
       if (assignmentNode.Attributes["PredefinedBase"] != null)
       {
-        GetPredifinedSecurable(web, securable, assignmentNode.Attributes["PredefinedBase"].Value, out baseWeb,
+        GetPredefinedSecurable(web, securable, assignmentNode.Attributes["PredefinedBase"].Value, out baseWeb,
                                out baseObject);
       }
       // With Predefined, principals are taken relative to the base object. A base web without a
@@ -722,10 +715,8 @@ namespace SharePoint.Security
                   principals.Add(baseWeb.AssociatedVisitorGroup);
                   break;
                 case "Associated Groups":
-                  IList<SPGroup> groups = (IList<SPGroup>) baseWeb.AssociatedGroups;
-                  foreach (SPGroup roleassignment in groups)
+                  foreach (SPGroup group in baseWeb.AssociatedGroups)
                   {
-                    SPGroup group = roleassignment;
                     principals.Add(group);
                   }
                   break;
@@ -760,11 +751,11 @@ namespace SharePoint.Security
       {
         // Without PredefinedBase, "*" and named members are resolved in the current web.
         if (baseWeb == null) baseWeb = web;
-        string groupsToRemove = LocalizedValue(assignmentNode.Attributes, "Member");
-        if (!string.IsNullOrEmpty(groupsToRemove))
+        string member = LocalizedValue(assignmentNode.Attributes, "Member");
+        if (!string.IsNullOrEmpty(member))
         {
           string groupType = assignmentNode.Attributes["Type"].Value;
-          switch (groupsToRemove)
+          switch (member)
           {
             // "*" removes the assignments of every principal of the chosen Type;
             // "SecurablePrincipals" removes those the base object has assigned.
@@ -772,17 +763,17 @@ namespace SharePoint.Security
               if (groupType == "SiteGroup" || groupType == "*")
               {
                 foreach (SPGroup group in baseWeb.SiteGroups)
-                  securable.RoleAssignments.Remove(group as SPPrincipal);
+                  securable.RoleAssignments.Remove(group);
               }
               if (groupType == "Group" || groupType == "*")
               {
                 foreach (SPGroup group in baseWeb.Groups)
-                  securable.RoleAssignments.Remove(group as SPPrincipal);
+                  securable.RoleAssignments.Remove(group);
               }
               if (groupType == "User" || groupType == "*")
               {
-                foreach (SPUser group in baseWeb.Users)
-                  securable.RoleAssignments.Remove(group as SPPrincipal);
+                foreach (SPUser user in baseWeb.Users)
+                  securable.RoleAssignments.Remove(user);
               }
               return;
             case "SecurablePrincipals":
@@ -799,10 +790,10 @@ namespace SharePoint.Security
               }
               return;
           }
-          SPPrincipal newGroup = FindPrincipal(baseWeb, groupsToRemove, groupType);
-          if (newGroup == null)
+          SPPrincipal principal = FindPrincipal(baseWeb, member, groupType);
+          if (principal == null)
             return;
-          securable.RoleAssignments.Remove(newGroup);
+          securable.RoleAssignments.Remove(principal);
         }
       }
     }
@@ -817,7 +808,7 @@ namespace SharePoint.Security
 
       if (assignmentNode.Attributes["PredefinedBase"] != null)
       {
-        GetPredifinedSecurable(web, securable, assignmentNode.Attributes["PredefinedBase"].Value, out baseWeb,
+        GetPredefinedSecurable(web, securable, assignmentNode.Attributes["PredefinedBase"].Value, out baseWeb,
                                out baseObject);
       }
       // With Predefined, the matching assignments on the base object supply the principals and,
@@ -827,7 +818,7 @@ namespace SharePoint.Security
         if (baseObject == null && baseWeb == null)
           throw new Exception("You must specify a predefined base to use the Predefined property");
 
-        List<SPRoleAssignment> principals = new List<SPRoleAssignment>();
+        List<SPRoleAssignment> sourceAssignments = new List<SPRoleAssignment>();
         string member = assignmentNode.Attributes["Predefined"].Value;
         string principalType = assignmentNode.Attributes["Type"].Value;
         if(baseObject!=null)
@@ -839,20 +830,18 @@ namespace SharePoint.Security
 	            switch(member)
 	            {
 	            	case "Associated Owner":
-	            		principals.Add(roleassignments.GetAssignmentByPrincipal(baseWeb.AssociatedOwnerGroup));
+	            		sourceAssignments.Add(roleassignments.GetAssignmentByPrincipal(baseWeb.AssociatedOwnerGroup));
 	            		break;
 	            		case "Associated Member":
-	            		principals.Add(roleassignments.GetAssignmentByPrincipal(baseWeb.AssociatedMemberGroup));
+	            		sourceAssignments.Add(roleassignments.GetAssignmentByPrincipal(baseWeb.AssociatedMemberGroup));
 	            		break;
 	            		case "Associated Visitor":
-	            		principals.Add(roleassignments.GetAssignmentByPrincipal(baseWeb.AssociatedVisitorGroup));
+	            		sourceAssignments.Add(roleassignments.GetAssignmentByPrincipal(baseWeb.AssociatedVisitorGroup));
 	            		break;
 	            		case "Associated Groups":
-	            			IList<SPGroup> groups = (IList<SPGroup>) baseWeb.AssociatedGroups;
-	            			foreach (SPGroup roleassignment in groups )
+	            			foreach (SPGroup group in baseWeb.AssociatedGroups)
           					{
-          						SPGroup group = roleassignment;	
-          						principals.Add(roleassignments.GetAssignmentByPrincipal(group));
+          						sourceAssignments.Add(roleassignments.GetAssignmentByPrincipal(group));
           					}
           					break;
 	            	default:
@@ -863,7 +852,7 @@ namespace SharePoint.Security
 			            {
 			              try
 			              {
-			                principals.Add(baseObject.RoleAssignments.GetAssignmentByPrincipal(principal));
+			                sourceAssignments.Add(baseObject.RoleAssignments.GetAssignmentByPrincipal(principal));
 			              }
 			              catch
 			              {
@@ -878,7 +867,7 @@ namespace SharePoint.Security
           }
 
         }
-        if (principals.Count == 0)
+        if (sourceAssignments.Count == 0)
         {
           return;
         }
@@ -887,15 +876,15 @@ namespace SharePoint.Security
         // required here.
         bool merge = (roleDefinitionBindingNode.Attributes["Merge"] != null ? Boolean.Parse(roleDefinitionBindingNode.Attributes["Merge"].Value) : false);
         XmlNodeList roleDefinitionBindings = assignmentNode.SelectNodes("./p:RoleDefinitionBindings/p:RoleDefinition", ns);
-        for (int i = 0; i < principals.Count; i++)
+        for (int i = 0; i < sourceAssignments.Count; i++)
         {
           // A lookup that found no assignment for the principal leaves null in the list; those
           // entries are skipped.
-          if(principals[i]==null)
+          if(sourceAssignments[i]==null)
           {
             continue;
           }
-          SPRoleAssignment assignment = principals[i];
+          SPRoleAssignment assignment = sourceAssignments[i];
           SPRoleDefinitionBindingCollection bindings = new SPRoleDefinitionBindingCollection();
           // With no RoleDefinition children, the bindings of the source assignment are copied by
           // name into this web. A definition this web lacks is added first, which matters when the
@@ -1128,10 +1117,10 @@ namespace SharePoint.Security
             principal = web.EnsureUser(memberName);
             break;
           case "Group":
-            principal = web.Groups[memberName] as SPGroup;
+            principal = web.Groups[memberName];
             break;
           case "SiteGroup":
-            principal = web.SiteGroups[memberName] as SPGroup;
+            principal = web.SiteGroups[memberName];
             break;
         }
       }
@@ -1161,7 +1150,7 @@ namespace SharePoint.Security
       return web.Site.RootWeb;
     }
 
-    private static void GetPredifinedSecurable(SPWeb web, ISecurableObject securable, string predefinedBase,out SPWeb baseWeb, out ISecurableObject baseSecurable)
+    private static void GetPredefinedSecurable(SPWeb web, ISecurableObject securable, string predefinedBase,out SPWeb baseWeb, out ISecurableObject baseSecurable)
     {
       baseSecurable = null;
       baseWeb = null;
