@@ -70,10 +70,10 @@ namespace SharePoint.Jalvaza.Sandbox.CommentsWebPart
         private IEnumerable<System.Web.UI.WebControls.ListItem> GetCommentsList()
         {
             var commentedContentTypeId = new SPContentTypeId("0x010049ED740159334F0A9B3F191C2E8152DE");
-            var site = SPContext.Current.Web;
+            var web = SPContext.Current.Web;
             // Hidden lists are skipped. A list qualifies only if one of its content types has the
             // fixed id as its direct parent; the id itself and deeper descendants do not count.
-            return site.Lists.Cast<SPList>().Where(list => ! list.Hidden)
+            return web.Lists.Cast<SPList>().Where(list => ! list.Hidden)
                               .Select(list => new
                                                   {
                                                       list,

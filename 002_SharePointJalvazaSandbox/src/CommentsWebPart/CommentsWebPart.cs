@@ -20,7 +20,7 @@ namespace SharePoint.Jalvaza.Sandbox.CommentsWebPart
     [ToolboxItem(false)]
     public class CommentsWebPart : WebPart, IWebEditable
     {
-        #region IWebEditable Members
+        #region Properties
         // Comments settings
         public string OptionsObject { get; set; }
 
@@ -113,10 +113,10 @@ namespace SharePoint.Jalvaza.Sandbox.CommentsWebPart
             }
             catch (Exception ex)
             {
-                writer.Write(string.Format("{0}", HttpUtility.HtmlEncode(ex.Message)));
+                writer.Write(HttpUtility.HtmlEncode(ex.Message));
                 return;
             }
-            string queryParamValue = Convert.ToString(this.Page.Request.QueryString[QueryParameterName]);
+            string queryParamValue = this.Page.Request.QueryString[QueryParameterName];
             if(!string.IsNullOrEmpty(QueryParameterName) && string.IsNullOrEmpty(queryParamValue))
             {
                 // When does not exist the query parameter needs to be filled it is an invalid value

@@ -16,7 +16,7 @@ namespace SharePoint.Jalvaza.Sandbox.DataViewWebPart
             _hiddenSourceValue = new System.Web.UI.WebControls.HiddenField() { ID = "datasourcedata" };
         }
 
-        #region Webcontrol Referenzes
+        #region Web Control References
 
         private readonly System.Web.UI.WebControls.HiddenField _hiddenSourceValue;
 

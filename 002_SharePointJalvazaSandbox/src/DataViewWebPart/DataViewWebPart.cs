@@ -16,7 +16,7 @@ namespace SharePoint.Jalvaza.Sandbox.DataViewWebPart
     [ToolboxItem(false)]
     public class DataViewWebPart : WebPart, IWebEditable
     {
-        #region IWebEditable Members
+        #region Properties
         // Webpart related
 
         private const string FolderPath = "Style Library/Jalvaza/JalvazaDataView/XSL";
@@ -109,7 +109,7 @@ namespace SharePoint.Jalvaza.Sandbox.DataViewWebPart
             string siteUrl = SPContext.Current.Site.RootWeb.Url;
             string innerDivIdFormat = "sunboxdataview-outer-{0}";
             string innerDivId = string.Format(innerDivIdFormat, Guid.NewGuid().ToString());
-            string xslSerialized = Core.Helpers.SerializeObject(new XslSourceTemplate() { Title = XslSourceTitle, Xsl = SPEncode.HtmlEncode(XslSourceData) });
+            string xslSerialized = Helpers.SerializeObject(new XslSourceTemplate() { Title = XslSourceTitle, Xsl = SPEncode.HtmlEncode(XslSourceData) });
             writer.Write(string.Format("<div id=\"{0}\"></div>", innerDivId));
             writer.Write("<script>");
             writer.Write(string.Format("if (!window.SharePointOrmIncluded) document.write(\"<script\" + \" src='{0}/Style Library/Jalvaza/Scripts/sharepoint.orm.js'><\" + \"/script>\"); ", siteUrl));
@@ -129,7 +129,7 @@ namespace SharePoint.Jalvaza.Sandbox.DataViewWebPart
             // Runs Lazy refresh load process
             if (!string.IsNullOrEmpty(DataSourcesData))
             {
-                List<JalvazaDataViewDataSource> items = SharePoint.Jalvaza.Sandbox.Core.Helpers.DeserializeObject<List<JalvazaDataViewDataSource>>(DataSourcesData);
+                List<JalvazaDataViewDataSource> items = Helpers.DeserializeObject<List<JalvazaDataViewDataSource>>(DataSourcesData);
                 bool webPartDirty = false;
                 bool personalizationDirty = false;
                 foreach (var item in items)
@@ -180,7 +180,7 @@ namespace SharePoint.Jalvaza.Sandbox.DataViewWebPart
                 }
                 if (webPartDirty)
                 {
-                    DataSourcesData = Core.Helpers.SerializeObject(items);
+                    DataSourcesData = Helpers.SerializeObject(items);
                     if (personalizationDirty)
                     {
                         SetPersonalizationDirty();

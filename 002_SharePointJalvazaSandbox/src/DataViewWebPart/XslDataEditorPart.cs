@@ -31,7 +31,7 @@ namespace SharePoint.Jalvaza.Sandbox.DataViewWebPart
 
         #endregion
 
-        #region Webcontrol Referenzes
+        #region Web Control References
 
         private readonly Label _lblError;
         private readonly HiddenField _xslData;
@@ -183,7 +183,7 @@ namespace SharePoint.Jalvaza.Sandbox.DataViewWebPart
         }
 
         /// <summary>
-        /// Holt alle Dateien aus dem angegebenen Ordner
+        /// Returns the names of the files in the given folder
         /// </summary>
         /// <param name="folderPath"></param>
         /// <returns></returns>

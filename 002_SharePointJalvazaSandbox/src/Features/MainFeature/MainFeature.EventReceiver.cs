@@ -105,11 +105,11 @@ namespace SharePoint.Jalvaza.Sandbox.Features.MainFeature
             SPFileCollection files = folder.Files;
             // Only files at checkout level are picked, so files that are already published or
             // checked in are left untouched.
-            IEnumerable<SPFile> csFiles = files.Cast<SPFile>().Where(f => f.Level == SPFileLevel.Checkout);
+            IEnumerable<SPFile> checkedOutFiles = files.Cast<SPFile>().Where(f => f.Level == SPFileLevel.Checkout);
 
-            foreach (SPFile csFile in csFiles)
+            foreach (SPFile checkedOutFile in checkedOutFiles)
             {
-                csFile.CheckIn(String.Empty, SPCheckinType.MajorCheckIn);
+                checkedOutFile.CheckIn(String.Empty, SPCheckinType.MajorCheckIn);
             }
 
             // Recurses through every nested folder, so the whole tree under the configured folder
