@@ -358,25 +358,25 @@ namespace SharePoint.UsageMonitor
                         DateTime maxDate            = currentDate.Subtract(new TimeSpan(1, 0, 0, 0));
                         SPList listLog              = web.Lists[Globals.SUM_SPListLogName];
 
-                        Chart chartData                     = new Chart();
-                        chartData.Caption                   = string.Empty;
-                        chartData.SubCaption                = string.Empty;
-                        chartData.XAxisName                 = string.Empty;
-                        chartData.YAxisName                 = string.Empty;
-                        chartData.YAxisMinValue             = 0;
-                        chartData.DecimalPrecision          = 0;
-                        chartData.FormatNumberScale         = 0;
-                        chartData.NumberPrefix              = "";
-                        chartData.ShowNames                 = true;
-                        chartData.ShowValues                = false;
-                        chartData.ShowAlternateHGridColor   = true;
-                        chartData.AlternateHGridColor       = "eeeeee";
-                        chartData.DivLineColor              = "cccccc";
-                        chartData.DivLineAlpha              = 100;
-                        chartData.AlternateHGridAlpha       = 5;
-                        chartData.Width                     = chartWidth;
-                        chartData.Height                    = chartHeight;
-                        chartData.AnchorBorderColor         = lineColor;
+                        Chart chart                         = new Chart();
+                        chart.Caption                       = string.Empty;
+                        chart.SubCaption                    = string.Empty;
+                        chart.XAxisName                     = string.Empty;
+                        chart.YAxisName                     = string.Empty;
+                        chart.YAxisMinValue                 = 0;
+                        chart.DecimalPrecision              = 0;
+                        chart.FormatNumberScale             = 0;
+                        chart.NumberPrefix                  = "";
+                        chart.ShowNames                     = true;
+                        chart.ShowValues                    = false;
+                        chart.ShowAlternateHGridColor       = true;
+                        chart.AlternateHGridColor           = "eeeeee";
+                        chart.DivLineColor                  = "cccccc";
+                        chart.DivLineAlpha                  = 100;
+                        chart.AlternateHGridAlpha           = 5;
+                        chart.Width                         = chartWidth;
+                        chart.Height                        = chartHeight;
+                        chart.AnchorBorderColor             = lineColor;
 
                         SPQuery spQuery = new SPQuery();
                         spQuery.ViewFields = SPHelper.SetFieldRefs(listLog, 
@@ -476,7 +476,7 @@ namespace SharePoint.UsageMonitor
                             data.Value      = siteMBs;
                             data.Colour     = lineColor;
 
-                            chartData.Data.Insert(0, data);
+                            chart.Data.Insert(0, data);
 
                             currentChartDate = currentChartDate.Subtract(new TimeSpan(1, 0, 0, 0));
 
@@ -502,10 +502,10 @@ namespace SharePoint.UsageMonitor
                         int roundedMin              = minUsageMBs < roundBase ? 0 : Convert.ToInt32(Math.Floor(minUsageMBs * 0.95 / roundBase) * roundBase);
                         int roundedMax              = maxUsageMBs < roundBase ? roundBase : Convert.ToInt32(Math.Ceiling(maxUsageMBs * 1.05 / roundBase) * roundBase);
 
-                        chartData.YAxisMinValue     = roundedMin;
-                        chartData.YAxisMaxValue     = roundedMax;
+                        chart.YAxisMinValue         = roundedMin;
+                        chart.YAxisMaxValue         = roundedMax;
 
-                        litSiteUsageOverviewChart.Text = chartData.ToHTML();
+                        litSiteUsageOverviewChart.Text = chart.ToHTML();
                     }
                 }
             });
@@ -558,7 +558,6 @@ namespace SharePoint.UsageMonitor
             }
 
             SPWebApplication webApp = web.Site.WebApplication;
-            SPPersistedObject webAppParent = webApp;
 
             // Delete old usage 
             RemoveJob(webApp, Globals.SUM_JobTitle);
@@ -568,7 +567,7 @@ namespace SharePoint.UsageMonitor
             try
             {
                 // Delete configurations
-                SolutionConfig existing = webAppParent.GetChild<SolutionConfig>(Globals.SUM_JobTitle);
+                SolutionConfig existing = webApp.GetChild<SolutionConfig>(Globals.SUM_JobTitle);
                 existing.Delete();
             }
             catch (Exception ex)
@@ -593,12 +592,12 @@ namespace SharePoint.UsageMonitor
             job.Update();
 
             // Save configurations
-            SolutionConfig config = new SolutionConfig(Globals.SUM_JobTitle, webAppParent, Guid.NewGuid());
+            SolutionConfig config = new SolutionConfig(Globals.SUM_JobTitle, webApp, Guid.NewGuid());
 
             config.SiteUrl = web.Url;
             config.Update();
 
-            bool lookupListExists = false;
+            bool configListExists = false;
 
             // Lists are only created when absent, so reactivating keeps existing configuration and
             // logged history.
@@ -606,12 +605,12 @@ namespace SharePoint.UsageMonitor
             {
                 if (list.Title == Globals.SUM_SPListConfigName)
                 {
-                    lookupListExists = true;
+                    configListExists = true;
                     break;
                 }
             }
 
-            if (!lookupListExists)
+            if (!configListExists)
             {
                 Guid configListId = web.Lists.Add(Globals.SUM_SPListConfigName, string.Empty, SPListTemplateType.GenericList);
 
@@ -678,7 +677,6 @@ namespace SharePoint.UsageMonitor
             Debug.WriteLine("FeatureDeactivating", Globals.SUM_DebugCategory);
 
             SPWebApplication webApp = SPContext.Current.Web.Site.WebApplication;
-            SPWeb web = SPContext.Current.Web;
 
             RemoveJob(webApp, Globals.SUM_JobTitle);
         }
@@ -754,8 +752,6 @@ namespace SharePoint.UsageMonitor
 
         protected void btnExecute_OnClick(object sender, EventArgs e)
         {
-            SPWebApplication webApp = SPContext.Current.Site.WebApplication;
-
             if (usageMonitorJob != null)
             {
                 // Runs the job inside this page request instead of waiting for the timer service.
@@ -766,8 +762,6 @@ namespace SharePoint.UsageMonitor
 
         protected void btnUpdateSchedule_OnClick(object sender, EventArgs e)
         {
-            SPWebApplication webApp = SPContext.Current.Site.WebApplication;
-
             if (usageMonitorJob != null)
             {
                 if (rbtDay.Checked)
@@ -826,7 +820,7 @@ namespace SharePoint.UsageMonitor
                     usageMonitorJob = job;
                     // Sets the job reference that both buttons depend on. If no job is found it
                     // stays null and the buttons do nothing.
-                    litErrorMessage.Text = "Timer job will next run at " + usageMonitorJob.Schedule.NextOccurrence(DateTime.Now).ToString("dd/MM/yyyy hh:mm tt") + ".";
+                    litErrorMessage.Text = "Timer job will next run at " + usageMonitorJob.Schedule.NextOccurrence(DateTime.Now).ToString(Constants.DEFAULT_DATETIME_FORMAT) + ".";
                     return;
                 }
             }

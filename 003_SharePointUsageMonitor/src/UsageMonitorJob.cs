@@ -74,7 +74,7 @@ namespace SharePoint.UsageMonitor
                             {
                                 // Appends to the existing log text, so the log grows on every
                                 // failure. The hour uses a 12-hour clock with AM or PM.
-                                item[Constants.FIELD_LOG] = item[Constants.FIELD_LOG] + "*** " + DateTime.Now.ToString("dd/MM/yyyy hh:mm tt") + " ***" + "\n" +
+                                item[Constants.FIELD_LOG] = item[Constants.FIELD_LOG] + "*** " + DateTime.Now.ToString(Constants.DEFAULT_DATETIME_FORMAT) + " ***" + "\n" +
                                         exception.Message + "\n\n";
                             }
 
