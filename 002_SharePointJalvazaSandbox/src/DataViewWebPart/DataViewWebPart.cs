@@ -225,16 +225,9 @@ namespace SharePoint.Jalvaza.Sandbox.DataViewWebPart
             if (spFile == null)
                 return string.Empty;
 
-            try
-            {
-                var encoding = new UTF8Encoding(false);
-                var data = spFile.OpenBinary();
-                return encoding.GetString(data);
-            }
-            catch
-            {
-                throw;
-            }
+            var encoding = new UTF8Encoding(false);
+            var data = spFile.OpenBinary();
+            return encoding.GetString(data);
         }
     }
 }
