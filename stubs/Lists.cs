@@ -189,12 +189,17 @@ namespace Microsoft.SharePoint
         public object this[string fieldName]
         {
             get { return Get(ParentList.Fields[fieldName]); }
-            set { values[ParentList.Fields[fieldName].InternalName] = ParentList.Fields[fieldName].ToValue(value); }
+            set { Set(ParentList.Fields[fieldName], value); }
         }
 
         public object this[Guid fieldId]
         {
-            set { values[ParentList.Fields[fieldId].InternalName] = ParentList.Fields[fieldId].ToValue(value); }
+            set { Set(ParentList.Fields[fieldId], value); }
+        }
+
+        private void Set(SPField field, object value)
+        {
+            values[field.InternalName] = field.ToValue(value);
         }
 
         private object Get(SPField field)
@@ -416,7 +421,6 @@ namespace Microsoft.SharePoint
             switch (condition.LocalName)
             {
                 case "Where":
-                    return children.All(c => Matches(c, item));
                 case "And":
                     return children.All(c => Matches(c, item));
                 case "Or":

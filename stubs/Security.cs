@@ -118,10 +118,16 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                SPUser user = Items.FirstOrDefault(u => string.Equals(u.LoginName, loginName, StringComparison.OrdinalIgnoreCase));
+                SPUser user = Find(loginName);
                 if (user == null) throw new SPException("User cannot be found.");
                 return user;
             }
+        }
+
+        /// <summary>The user with that login, or null.</summary>
+        internal SPUser Find(string loginName)
+        {
+            return Items.FirstOrDefault(u => string.Equals(u.LoginName, loginName, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>Removes the user from the site collection, its groups and its role assignments.</summary>
@@ -130,7 +136,7 @@ namespace Microsoft.SharePoint
             SPUser user = this[loginName];
             site.Users.Items.Remove(user);
             foreach (SPGroup group in site.Groups.Items) group.RemoveUser(user);
-            foreach (SPSecurableObject securable in site.Securables().Where(s => s.HasUniqueRoleAssignments))
+            foreach (SPSecurableObject securable in site.Securables())
                 securable.RoleAssignments.Remove(user);
         }
 
@@ -153,15 +159,21 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                SPGroup group = Items.FirstOrDefault(g => string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase));
+                SPGroup group = Find(name);
                 if (group == null) throw new SPException("Group cannot be found.");
                 return group;
             }
         }
 
+        /// <summary>The group with that name, or null.</summary>
+        private SPGroup Find(string name)
+        {
+            return Items.FirstOrDefault(g => string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
         public void Add(string name, SPMember owner, SPUser defaultUser, string description)
         {
-            if (Items.Any(g => string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase)))
+            if (Find(name) != null)
                 throw new SPException("The specified name is already in use.");
             SPGroup group = new SPGroup(site, name) { Owner = (SPPrincipal)owner, Description = description };
             if (defaultUser != null) group.AddUser(defaultUser);
@@ -180,7 +192,7 @@ namespace Microsoft.SharePoint
                 if (web.AssociatedMemberGroup == group) web.AssociatedMemberGroup = null;
                 if (web.AssociatedVisitorGroup == group) web.AssociatedVisitorGroup = null;
             }
-            foreach (SPSecurableObject securable in site.Securables().Where(s => s.HasUniqueRoleAssignments))
+            foreach (SPSecurableObject securable in site.Securables())
                 securable.RoleAssignments.Remove(group);
         }
 
@@ -196,7 +208,7 @@ namespace Microsoft.SharePoint
         public int Order { get; set; }
         public SPBasePermissions BasePermissions { get; set; }
 
-        internal SPRoleDefinition CopyTo(SPWeb web, int id)
+        internal SPRoleDefinition CopyTo(int id)
         {
             return new SPRoleDefinition { Id = id, Name = Name, Description = Description, Order = Order, BasePermissions = BasePermissions };
         }
@@ -254,10 +266,16 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                SPRoleDefinition definition = Items.FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
+                SPRoleDefinition definition = Find(name);
                 if (definition == null) throw new SPException("Cannot find the role definition " + name + ".");
                 return definition;
             }
+        }
+
+        /// <summary>The definition with that name, or null.</summary>
+        private SPRoleDefinition Find(string name)
+        {
+            return Items.FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public SPRoleDefinition GetById(int id)
@@ -270,9 +288,9 @@ namespace Microsoft.SharePoint
         /// <summary>Adds a copy of the definition under a new id.</summary>
         public void Add(SPRoleDefinition role)
         {
-            if (Items.Any(d => string.Equals(d.Name, role.Name, StringComparison.OrdinalIgnoreCase)))
+            if (Find(role.Name) != null)
                 throw new SPException("The role definition " + role.Name + " already exists.");
-            Items.Add(role.CopyTo(web, Administration.SPFarm.Local.NextId()));
+            Items.Add(role.CopyTo(Administration.SPFarm.Local.NextId()));
         }
 
         public void Delete(string name) { Remove(this[name]); }
@@ -283,7 +301,7 @@ namespace Microsoft.SharePoint
         private void Remove(SPRoleDefinition definition)
         {
             Items.Remove(definition);
-            foreach (SPSecurableObject securable in web.Site.Securables().Where(s => s.HasUniqueRoleAssignments))
+            foreach (SPSecurableObject securable in web.Site.Securables())
                 foreach (SPRoleAssignment assignment in securable.RoleAssignments.Items)
                     assignment.RoleDefinitionBindings.Remove(definition);
         }

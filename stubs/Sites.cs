@@ -134,17 +134,17 @@ namespace Microsoft.SharePoint
             }
         }
 
-        /// <summary>Every object of the site collection that can hold role assignments.</summary>
+        /// <summary>Every object of the site collection that holds role assignments of its own.</summary>
         internal IEnumerable<SPSecurableObject> Securables()
         {
             foreach (SPWeb web in AllWebs)
             {
-                yield return web;
+                if (web.HasUniqueRoleAssignments) yield return web;
                 foreach (SPList list in web.Lists)
                 {
-                    yield return list;
+                    if (list.HasUniqueRoleAssignments) yield return list;
                     foreach (SPListItem item in list.AllItems)
-                        yield return item;
+                        if (item.HasUniqueRoleAssignments) yield return item;
                 }
             }
         }

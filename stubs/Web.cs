@@ -70,7 +70,7 @@ namespace Microsoft.SharePoint
         public SPUser EnsureUser(string logonName)
         {
             if (string.IsNullOrEmpty(logonName)) throw new ArgumentException("The user name is empty.", "logonName");
-            SPUser user = Site.Users.Items.FirstOrDefault(u => string.Equals(u.LoginName, logonName, StringComparison.OrdinalIgnoreCase));
+            SPUser user = Site.Users.Find(logonName);
             if (user == null)
             {
                 user = new SPUser(logonName);
@@ -93,7 +93,7 @@ namespace Microsoft.SharePoint
             SPRoleDefinitionCollection own = new SPRoleDefinitionCollection(this, new List<SPRoleDefinition>());
             if (copyRoleDefinitions)
                 foreach (SPRoleDefinition definition in ParentWeb.RoleDefinitions)
-                    own.Items.Add(definition.CopyTo(this, definition.Id));
+                    own.Items.Add(definition.CopyTo(definition.Id));
             BreakRoleInheritance(copyRoleAssignments);
             roleDefinitions = own;
             foreach (SPRoleAssignment assignment in RoleAssignments.Items)

@@ -223,8 +223,6 @@ namespace Microsoft.SharePoint.Security
     {
         public SharePointPermissionAttribute(SecurityAction action) : base(action) { }
 
-        public bool ObjectModel { get; set; }
-
         public override IPermission CreatePermission() { return null; }
     }
 }
